@@ -1,0 +1,49 @@
+using System;
+using System.Collections.Generic;
+using System.Net.Http;
+using System.Text.Json;
+
+namespace OldSnap.Core;
+
+/// <summary>Error tipado del backend cloud.</summary>
+public sealed class CloudException : Exception
+{
+    public string Code { get; }
+    /// <summary>
+    /// Left as default when the server sends no extra payload; check ValueKind before reading.
+    /// </summary>
+    public JsonElement Data { get; }
+    public CloudException(string code, string message, JsonElement data = default)
+        : base(message) { Code = code; Data = data; }
+}
+
+/// <summary>Cuota del cupo mensual de IA.</summary>
+public sealed class Quota
+{
+    /// <summary>
+    /// Amounts are in micro-units, so a limit of 5,000,000 means 5 whole units.
+    /// </summary>
+    public long LimitMicro, UsedMicro, CreditsMicro;
+    public int ApproxLeft;
+    public double Percent;
+    public DateTime PeriodEnd;
+}
+
+/// <summary>Estado de la cuenta tras login/registro.</summary>
+public sealed class Account
+{
+    public string Email = "";
+    public string Plan = "free";
+    public string PlanName = "Free";
+    public string Status = "active";
+    public DateTime? PlanExpires;
+    public int MaxDevices = 2;
+    public Quota Quota = new();
+    public List<(long id, string name, bool self, string lastSeen)> Devices = new();
+    public bool ProModel;
+    public string? Announcement;
+    /// <summary>
+    /// Any plan value other than "free", including an unknown one, counts as paid.
+    /// </summary>
+    public bool IsPaid => Plan != "free";
+}
