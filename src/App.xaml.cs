@@ -1,3 +1,4 @@
+using System.IO;
 using System.Diagnostics;
 using System.Windows;
 using System.Windows.Interop;
@@ -160,8 +161,8 @@ public partial class App : Application
         _hotkeys = new Hotkeys(HostHwnd);
         RegisterHotkeys(true);
         ListenForSignals();
-        if (Settings.PerfLog) Gpu.Perf.FilePath = Path.Combine(AppSettings.Dir, "perf.log");
-        Gpu.DesktopDup.Enabled = Settings.GpuCapture;
+        if (Settings.PerfLog) Core.Gpu.Perf.FilePath = Path.Combine(AppSettings.Dir, "perf.log");
+        Core.Gpu.DesktopDup.Enabled = Settings.GpuCapture;
         if (Settings.AutoStart) Task.Run(Launch.RefreshOnStartup);
         Updater.StartBackground();
         Cloud.UpgradeRequired += () => Dispatcher.BeginInvoke(Updater.CheckSoon);
@@ -552,6 +553,6 @@ public partial class App : Application
         // to RenderGuard, the rest to the crash report.
         e.Handled = true;
         if (RenderGuard.IsRenderFailure(e.Exception)) RenderGuard.Handle(e.Exception);
-        else CrashReporter.Report(e.Exception, "Dispatcher", recentUiAction: false);
+        else CrashReporter.Report(e.Exception, "Dispatcher", fatal: false);
     }
 }

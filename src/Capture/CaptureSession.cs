@@ -5,7 +5,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using OldSnap.Core;
-using OldSnap.Core.Native;
+using static OldSnap.Core.Native;
 using OldSnap.Pin;
 using OldSnap.UI;
 

@@ -1,6 +1,6 @@
 using OldSnap.Core;
 using OldSnap.Core.Gpu;
-using OldSnap.Core.Native;
+using static OldSnap.Core.Native;
 using OldSnap.UI;
 using System;
 using System.Diagnostics;

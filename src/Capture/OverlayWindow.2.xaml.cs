@@ -201,7 +201,7 @@ namespace OldSnap.Capture
             }
             else if (_editingBefore != null && !_editingBefore.Same(m))
             {
-                PushModify(m, _editingBefore);
+                PushModify(m, _editingBefore, null);
                 SelectMark(m);
             }
             _editingBefore = null;
@@ -488,7 +488,7 @@ namespace OldSnap.Capture
             _dragMark = null;
             // Undo history only records a drag that actually changed the mark; a click without
             // movement leaves history untouched.
-            if (m != null && _before != null && !_before.Same(m)) PushModify(m, _before);
+            if (m != null && _before != null && !_before.Same(m)) PushModify(m, _before, null);
             _before = null;
             RefreshMarkUi();
         }

@@ -632,7 +632,7 @@ namespace OldSnap.Capture
         private void UpdateMag()
         {
             bool want = App.Settings.Magnifier && Features.Effects && _mouseInside && (_mode == Mode.Snap || _mode == Mode.Selecting || _drag == Drag.Resize);
-            FadeOwn(Mag, want ? 1 : 0);
+            FadeOwn(Mag, want ? 1 : 0, 90);
             if (!want)
             {
                 return;

@@ -288,7 +288,7 @@ public partial class OverlayWindow : Window
             // times larger.
             double step = AppSettings.Ranges[target][3];
             if (Keyboard.Modifiers.HasFlag(ModifierKeys.Shift)) step *= 3;
-            SetSize(CurrentSize() + dir * step, apply: true);
+            SetSize(CurrentSize() + dir * step, fromWheel: true);
         }
     }
 

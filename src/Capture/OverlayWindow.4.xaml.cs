@@ -65,7 +65,7 @@ namespace OldSnap.Capture
             var cts = new CancellationTokenSource();
             _redactCts = cts;
             var gen = _sel;
-            ShowRedactChip(Lang.T("正在找手机号、邮箱、证件号和人脸…", "Looking for phone numbers, emails, IDs and faces…"), busy: false);
+            ShowRedactChip(Lang.T("正在找手机号、邮箱、证件号和人脸…", "Looking for phone numbers, emails, IDs and faces…"), canUndo: false);
             PlayScan();
             PrefetchMosaic();
 
@@ -79,7 +79,7 @@ namespace OldSnap.Capture
                 hits = await Redactor.DetectAsync(CropPlain(), lines, cts.Token);
             }
             catch (OperationCanceledException) { return; }
-            catch (Exception ex) { LogFeature("一键打码", ex); ShowRedactChip(Lang.T("没能完成识别：", "Detection failed: ") + ex.Message, busy: false); HideRedactChipLater(3200); return; }
+            catch (Exception ex) { LogFeature("一键打码", ex); ShowRedactChip(Lang.T("没能完成识别：", "Detection failed: ") + ex.Message, canUndo: false); HideRedactChipLater(3200); return; }
 
             if (cts.IsCancellationRequested || gen != _sel || _mode != Mode.Edit) { if (_redactCts == cts) HideRedactChip(); return; }
             // Null hits and boxes under 1 px are dropped before mapping, so a detector returning
@@ -122,22 +122,22 @@ namespace OldSnap.Capture
                 var el = m.El; el.Opacity = 0;
                 el.RenderTransformOrigin = new Point(0.5, 0.5);
                 var st = new ScaleTransform(0.86, 0.86); el.RenderTransform = st;
-                Anim.To(el, OpacityProperty, 1, 220, Anim.Out, 0, delay: delay + 120);
-                Anim.To(st, ScaleTransform.ScaleXProperty, 1, 320, Anim.Spring, 0.86, delay: delay + 120);
+                Anim.To(el, OpacityProperty, 1, 220, Anim.Out, 0, delayMs: delay + 120);
+                Anim.To(st, ScaleTransform.ScaleXProperty, 1, 320, Anim.Spring, 0.86, delayMs: delay + 120);
                 // The scale transform is cleared when done so the settled mark carries no leftover
                 // transform.
-                Anim.To(st, ScaleTransform.ScaleYProperty, 1, 320, Anim.Spring, 0.86, delay: delay + 120, done: () => el.RenderTransform = null);
+                Anim.To(st, ScaleTransform.ScaleYProperty, 1, 320, Anim.Spring, 0.86, delayMs: delay + 120, onDone: () => el.RenderTransform = null);
                 var flash = new Rectangle { Width = at.Width + 6, Height = at.Height + 6, RadiusX = 4, RadiusY = 4, StrokeThickness = 1.5, IsHitTestVisible = false };
                 flash.Stroke = new SolidColorBrush(accent); flash.Fill = new SolidColorBrush(Anim.WithAlpha(accent, 0.18)); flash.Opacity = 0;
                 Canvas.SetLeft(flash, at.X - 3); Canvas.SetTop(flash, at.Y - 3); MarkUi.Children.Add(flash);
-                Anim.To(flash, OpacityProperty, 1, 120, Anim.Out, 0, delay: delay, done: () =>
-                    Anim.To(flash, OpacityProperty, 0, 420, Anim.Out, delay: 260, done: () => MarkUi.Children.Remove(flash)));
+                Anim.To(flash, OpacityProperty, 1, 120, Anim.Out, 0, delayMs: delay, onDone: () =>
+                    Anim.To(flash, OpacityProperty, 0, 420, Anim.Out, delayMs: 260, onDone: () => MarkUi.Children.Remove(flash)));
             }
 
             // Kinds are counted and listed most frequent first; a null kind was stored as an empty
             // string.
             var parts = kind.GroupBy(k => k).OrderByDescending(g => g.Count()).Select(g => $"{KindName(g.Key)} {g.Count()}");
-            ShowRedactChip(Lang.T($"打码 {ops.Count} 处：", $"Redacted {ops.Count}: ") + string.Join(" · ", parts), busy: true);
+            ShowRedactChip(Lang.T($"打码 {ops.Count} 处：", $"Redacted {ops.Count}: ") + string.Join(" · ", parts), canUndo: true);
             HideRedactChipLater(6000);
         }
     }

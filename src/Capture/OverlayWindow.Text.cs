@@ -35,7 +35,7 @@ public partial class OverlayWindow
         CloseAi();
 
         List<OcrLineResult> lines;
-        try { lines = await EnsureOcrAsync(focus: true); }
+        try { lines = await EnsureOcrAsync(showMarks: true); }
         catch (Exception ex) { ToastHost.Show(Lang.T("识别失败", "Recognition failed"), ex.Message); return; }
         // Null means no result to show. The panel is left as it was, with no error toast.
         if (lines == null) return;
@@ -73,12 +73,12 @@ public partial class OverlayWindow
             OcrNote.Inlines.Add(Lang.T("登录后，识别结果会自动用 AI 纠错。", "Sign in and AI will fix recognition errors automatically. "));
             var link = new Hyperlink(new Run(Lang.T("登录", "Sign in"))) { TextDecorations = null };
             link.SetResourceReference(TextElement.ForegroundProperty, "AccentBrush");
-            link.Click += async (_, _) => { if (await LoginWindow.ShowAsync()) AutoFix(); };
+            link.Click += async (_, _) => { if (await LoginWindow.ShowAsync()) FixOcr(); };
             OcrNote.Inlines.Add(link);
             OcrNote.Visibility = Visibility.Visible;
             return;
         }
-        AutoFix();
+        FixOcr();
     }
 
     /// <summary>
@@ -412,10 +412,10 @@ public partial class OverlayWindow
     private void OnTransLang(object sender, RoutedEventArgs e) =>
         MenuPopup.ShowAtCursor(Languages.All.Select(l => new MenuEntry
         {
-            Text = Lang.Zh ? l.zn : l.en,
-            Hint = Lang.Zh ? (l.zn == l.en ? "" : l.en) : "",
-            Check = l.tag == TargetLang,
-            Click = () => { App.Settings.TranslateTarget = l.tag; SettingsWriter.SaveInBackground(); RunTranslate(); }
+            Text = Lang.Zh ? l.Zh : l.En,
+            Hint = Lang.Zh ? (l.Zh == l.En ? "" : l.En) : "",
+            Check = l.Id == TargetLang,
+            Click = () => { App.Settings.TranslateTarget = l.Id; SettingsWriter.SaveInBackground(); RunTranslate(); }
         }).ToList());
 
     // ---------- AI 追问 ----------
@@ -468,7 +468,7 @@ public partial class OverlayWindow
             var hint = Bubble("assistant", Lang.T("我在读这块区域的文字…", "Reading the text in this area…"));
             try
             {
-                var lines = await EnsureOcrAsync(focus: false);
+                var lines = await EnsureOcrAsync(showMarks: false);
                 // A null result ends here and leaves the "reading" hint in place.
                 if (lines == null) return;
                 hint.Text = lines.Count == 0

@@ -98,7 +98,7 @@ public partial class OverlayWindow : Window
         if (_qrTimer == null)
         {
             _qrTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(350) };
-            _qrTimer.Tick += (object? a, EventArgs b) => { _qrTimer.Stop(); DetectQr(); };
+            _qrTimer.Tick += (object? a, EventArgs b) => { _qrTimer.Stop(); RunQrDetect(); };
         }
         // Every reschedule hides the chip and restarts the 350 ms debounce, so detection runs only
         // once the selection has stopped changing, and only in Edit mode.

@@ -39,7 +39,7 @@ public sealed class Account
     public DateTime? PlanExpires;
     public int MaxDevices = 2;
     public Quota Quota = new();
-    public List<(long id, string name, bool self, string lastSeen)> Devices = new();
+    public List<(long Id, string Name, bool Current, string LastSeen)> Devices = new();
     public bool ProModel;
     public string? Announcement;
     /// <summary>

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Reflection;
 using System.Runtime.InteropServices.WindowsRuntime;
 using System.Text;
@@ -350,7 +351,7 @@ public static class OcrService
         using (var ms = new MemoryStream())
         {
             var enc = new PngBitmapEncoder();
-            enc.Frames.Add(BitmapFrame.Create(work));
+            enc.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(work));
             enc.Save(ms);
             png = ms.ToArray();
         }

@@ -12,7 +12,7 @@ using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 using OldSnap.Core;
-using OldSnap.Core.Native;
+using static OldSnap.Core.Native;
 using OldSnap.UI;
 
 namespace OldSnap.Pin;

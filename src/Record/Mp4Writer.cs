@@ -302,9 +302,9 @@ internal sealed class Mp4Writer : IDisposable
         if (_row is null || _row.Length != rowBytes) _row = new byte[rowBytes];
         for (int top = 0, bot = _h - 1; top < bot; top++, bot--)
         {
-            Buffer.BlockCopy(px, top * rowBytes, _row, 0, rowBytes);
-            Buffer.BlockCopy(px, bot * rowBytes, px, top * rowBytes, rowBytes);
-            Buffer.BlockCopy(_row, 0, px, bot * rowBytes, rowBytes);
+            System.Buffer.BlockCopy(px, top * rowBytes, _row, 0, rowBytes);
+            System.Buffer.BlockCopy(px, bot * rowBytes, px, top * rowBytes, rowBytes);
+            System.Buffer.BlockCopy(_row, 0, px, bot * rowBytes, rowBytes);
         }
     }
 

@@ -9,7 +9,7 @@ using System.Windows.Media.Effects;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 using OldSnap.Core;
-using OldSnap.Core.Native;
+using static OldSnap.Core.Native;
 
 namespace OldSnap.Record;
 

@@ -37,9 +37,10 @@ namespace OldSnap.Setup
         }
 
         /// <summary>文本构件。</summary>
-        public static TextBlock Txt(string text, double size, string? brushKey, FontWeight weight, bool wrap = false)
+        public static TextBlock Txt(string text, double size, string? brushKey, FontWeight weight, bool wrap = false, bool segoe = false)
         {
             var t = new TextBlock { Text = text ?? "", FontSize = size, FontWeight = weight };
+            if (segoe) t.FontFamily = new FontFamily("Segoe UI");
             // The reference is dynamic, so the foreground follows theme changes.
             t.SetResourceReference(TextBlock.ForegroundProperty, brushKey);
             if (wrap) t.TextWrapping = TextWrapping.Wrap;

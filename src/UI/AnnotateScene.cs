@@ -41,7 +41,7 @@ internal sealed class AnnotateScene : Scene
         _wheel = new WheelGlyph(Core.Lang.T("滚轮", "Scroll"));
         _val = new GlassTag(7, new Thickness(8, 4, 8, 4));
         _val.AddText(Core.Lang.T("粗细 ", "Size "), 10.5, ObPal.GlassMut);
-        _valText = _val.AddText("4", 10.5, null, bold: true);
+        _valText = _val.AddText("4", 10.5, null, semibold: true);
 
         Fx.Children.Add(_dim.Root);
         Fx.Children.Add(_box);
@@ -102,7 +102,7 @@ internal sealed class AnnotateScene : Scene
     protected override void Frame(double t)
     {
         _dim.Set(S, .5);
-        _sel.Set(S, 1, 1, Scene.SizeText(S, 2));
+        _sel.Set(S, 1, 1, Scene.SizeText(S, 2), 1);
         _barMt.Matrix = _m; _bar.Root.Opacity = 1;
         double kk = ObEase.Spring(ObEase.Seg(t, 2.6, .42));
         // The tool name flips at 2.62 s, right after the arrow-tool press, while the highlight

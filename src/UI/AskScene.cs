@@ -47,7 +47,7 @@ internal sealed class AskScene : Scene
         // 浮窗内容
         _orbEl = new Ellipse { Width = 24, Height = 24, RenderTransformOrigin = new Point(.5, .5), RenderTransform = _orb };
         _orbEl.SetResourceReference(Shape.FillProperty, "AccentSoftBrush");
-        var sp = Ob.IconFixed("I.Spark", 13);
+        var sp = Ob.IconFixed("I.Spark", 13, null);
         sp.SetResourceReference(Shape.FillProperty, "AccentBrush");
         sp.HorizontalAlignment = HorizontalAlignment.Center;
         var icon = new Grid { Width = 24, Height = 24, Children = { _orbEl, sp } };

@@ -194,7 +194,7 @@ public sealed class LoginWindow : Window
             RenderTransformOrigin = new Point(.5, .5),
             RenderTransform = _scale,
         };
-        _frame = CardShadow.Wrap(_card, _shadow);
+        _frame = CardShadow.Wrap(_card, _shadow, 16);
 
         Content = _frame;
 
@@ -208,8 +208,8 @@ public sealed class LoginWindow : Window
         Loaded += (_, _) =>
         {
             Anim.To(_frame, OpacityProperty, 1, 180);
-            Anim.To(_scale, ScaleTransform.ScaleXProperty, 1, 320, spring: Anim.Spring);
-            Anim.To(_scale, ScaleTransform.ScaleYProperty, 1, 320, spring: Anim.Spring);
+            Anim.To(_scale, ScaleTransform.ScaleXProperty, 1, 320, ease: Anim.Spring);
+            Anim.To(_scale, ScaleTransform.ScaleYProperty, 1, 320, ease: Anim.Spring);
             // The saved address is put in after load. The field's TextChanged handler then hides
             // the placeholder when the address is not empty.
             _email.Text = Cloud.SavedEmail;
@@ -445,7 +445,7 @@ public sealed class LoginWindow : Window
         Anim.To(_scale, ScaleTransform.ScaleXProperty, .97, 150, ease: Anim.In);
         Anim.To(_scale, ScaleTransform.ScaleYProperty, .97, 150, ease: Anim.In);
         // Close runs only after the fade finishes, and that triggers the Closed cleanup.
-        Anim.To(_frame, OpacityProperty, 0, 150, ease: Anim.In, done: Close);
+        Anim.To(_frame, OpacityProperty, 0, 150, ease: Anim.In, onDone: Close);
     }
 
     private void Refresh()

@@ -92,7 +92,7 @@ internal sealed class OcrScene : Scene
 		var head = new Grid { Margin = new(0, 0, 0, 8) };
 		head.Children.Add(new TextBlock { Text = Lang.T("识别结果", "Recognized text"), FontSize = 10.5,
 			Foreground = ObPal.GlassMut, VerticalAlignment = VerticalAlignment.Center });
-		var spark = Ob.IconFixed("I.Spark", 11);
+		var spark = Ob.IconFixed("I.Spark", 11, null);
 		spark.SetResourceReference(Shape.FillProperty, "AccentBrush");
 		spark.RenderTransform = _spin;
 		_badgeText = new TextBlock { FontSize = 10, Margin = new(4, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
@@ -211,7 +211,7 @@ internal sealed class OcrScene : Scene
 		var io = ObEase.Spring(ObEase.Seg(t, 1.70, 0.5));
 
 		_dim.Set(_s, 0.5);
-		_sel.Set(_s, 1, sz: Scene.SizeText(_s));
+		_sel.Set(_s, 1, 1, Scene.SizeText(_s), 1);
 		_barMt.Matrix = _m;
 		// 工具条淡出
 		_bar.Root.Opacity = 1 - ObEase.Seg(t, 1.60, 0.2);

@@ -64,7 +64,7 @@ internal sealed class PinScene : Scene
         _hover.SetResourceReference(Border.BorderBrushProperty, "AccentBrush");
         Fx.Children.Add(_card); Fx.Children.Add(_hover); Fx.Children.Add(_rip.Root);
 
-        _chipText = _chip.AddText("100%", 10.5, bold: true);
+        _chipText = _chip.AddText("100%", 10.5, semibold: true);
         Top.Children.Add(_chip.Root); Top.Children.Add(_wheel.Root);
         _ctrl = KeyPill(new[] { "Ctrl" }, _ctrlCaps); _ctrlSize = _ctrl.Measure();
 
@@ -186,7 +186,7 @@ internal sealed class RecordScene : Scene
         _rec = new GlassTag(10, new Thickness(9, 5, 5, 5));
         _dot = new Ellipse { Width = 8, Height = 8, Fill = ObPal.Red, Margin = new Thickness(0, 0, 7, 0), VerticalAlignment = VerticalAlignment.Center };
         _rec.Row.Children.Add(_dot);
-        _timer = _rec.AddText("00:00", 11, bold: true);
+        _timer = _rec.AddText("00:00", 11, semibold: true);
         _timer.Margin = new Thickness(0, 0, 8, 0);
         _stop = new Border
         {
@@ -247,8 +247,8 @@ internal sealed class RecordScene : Scene
             double at = 0.45 + i * 0.12;
             // Each key goes down 0.12 s after the previous one, so the combo is pressed in order,
             // and they all let go together from 0.95 s.
-            double p = t < at ? 0 : t < at + 0.07 ? ObEase.Out3((t - at) / 0.07) : t < 0.95 ? 1 : 1 - ObEase.Out3((t - 0.95) / 0.16);
-            _caps[i].SetPress(p);
+            double press = t < at ? 0 : t < at + 0.07 ? ObEase.Out3((t - at) / 0.07) : t < 0.95 ? 1 : 1 - ObEase.Out3((t - 0.95) / 0.16);
+            _caps[i].SetPress(press);
         }
 
         double fade = ObEase.Out3(ObEase.Seg(t, 5.0, 0.35));

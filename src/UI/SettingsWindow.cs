@@ -361,7 +361,7 @@ public sealed class SettingsWindow : Window
         Anim.To(_scale, ScaleTransform.ScaleYProperty, 0.97, 150, Anim.In);
         // Close runs only after the fade finishes, so the window shrinks and fades out before it
         // disappears.
-        Anim.To(_frame, OpacityProperty, 0, 150, Anim.In, done: Close);
+        Anim.To(_frame, OpacityProperty, 0, 150, Anim.In, onDone: Close);
     }
     bool _closing;
 
@@ -668,7 +668,7 @@ public sealed class SettingsWindow : Window
                     s.PerfLog = v; s.SaveSoon();
                     // A null path turns perf logging off. The log file sits next to the settings,
                     // which the About page opens.
-                    Gpu.Perf.FilePath = v ? Path.Combine(AppSettings.Dir, "perf.log") : null;
+                    Core.Gpu.Perf.FilePath = v ? Path.Combine(AppSettings.Dir, "perf.log") : null;
                     if (v) ToastHost.Show(Lang.T("已开始记录", "Logging on"), Lang.T("文件在「关于 → 配置和日志」里的 perf.log", "perf.log is in About → Settings and logs"), null, null, 0, ToastKind.Info);
                 })),
             Row(Lang.T("界面渲染", "Interface rendering"),
@@ -723,7 +723,7 @@ public sealed class SettingsWindow : Window
                 SliderRow(0.15, 0.75, 0.05, s.Dim, v => $"{Math.Round(v * 100)}%", v => { s.Dim = Math.Round(v, 2); Save(); })),
             Row(Lang.T("显卡加速截图", "GPU capture"),
                 Lang.T("用显卡直接取屏幕画面，截图和录屏更快、更省电。个别电脑截出黑屏或花屏时关掉它", "Grabs the screen straight from the GPU: faster, lighter capture and recording. Turn off if you see black or garbled captures"),
-                Switch(s.GpuCapture, v => { s.GpuCapture = v; Save(); Gpu.DesktopDup.Enabled = v; if (!v) Gpu.DesktopDup.Invalidate(); })),
+                Switch(s.GpuCapture, v => { s.GpuCapture = v; Save(); Core.Gpu.DesktopDup.Enabled = v; if (!v) Core.Gpu.DesktopDup.Invalidate(); })),
             Row(Lang.T("放大镜", "Magnifier"), Lang.T("鼠标旁显示像素放大和颜色；按 C 复制颜色，Shift 切换 HEX / RGB", "Shows pixels and color next to the cursor. C copies, Shift toggles HEX / RGB"),
                 Switch(s.Magnifier, v => { s.Magnifier = v; Save(); }))
         ));

@@ -93,7 +93,7 @@ internal sealed class TranslateScene : Scene
         _trBtn = BarPoint(_bar, _m, "I.Translate");
 
         _chip.AddIcon("I.Translate");
-        _chip.AddText("English → 中文", 11, null, bold: true).Margin = new Thickness(0, 0, 8, 0);
+        _chip.AddText("English → 中文", 11, null, semibold: true).Margin = new Thickness(0, 0, 8, 0);
         _origBtn = MiniBtn(Lang.T("原文", "Original"));
         _transBtn = MiniBtn(Lang.T("译文", "Translated"));
         _chip.Row.Children.Add(_origBtn); _chip.Row.Children.Add(_transBtn);

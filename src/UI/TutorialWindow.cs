@@ -1,3 +1,6 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
 using OldSnap.Core;
 
 namespace OldSnap.UI;
@@ -274,15 +277,15 @@ public sealed class TutorialWindow : OnboardWindow
             // A chapter whose scene fails to build still gets its caption and navigation; the
             // stage shows an empty Border and the clock is not started for it.
             try { _scene = _chapters[i].Make(); } catch { _scene = null; }
-            content = _scene?.View ?? new Border();
+            content = (UIElement?)_scene?.View ?? new Border();
         }
         else content = BuildFinal();
 
         // The outgoing scene is disposed only in the slide's completion callback, so its view
         // stays valid while it animates off the stage.
-        Ob.Slide(_stageHost, content, dir, from: 60, () => oldScene?.Dispose());
+        Ob.Slide(_stageHost, content, dir, dist: 60, () => oldScene?.Dispose());
         // 图注滑动的距离比舞台短一点。
-        Ob.Slide(_captionHost, BuildCaption(i), dir, from: 28);
+        Ob.Slide(_captionHost, BuildCaption(i), dir, dist: 28);
         _index = i;
         UpdateNav();
 
@@ -426,7 +429,7 @@ public sealed class TutorialWindow : OnboardWindow
 
         var inner = new StackPanel { VerticalAlignment = VerticalAlignment.Center,
             HorizontalAlignment = System.Windows.HorizontalAlignment.Center };
-        var logo = Ob.Logo(72, aura: true);
+        var logo = Ob.Logo(72, large: true);
         var pop = new ScaleTransform(.6, .6);
         logo.RenderTransformOrigin = new System.Windows.Point(.5, .5);
         logo.RenderTransform = pop;

@@ -708,7 +708,7 @@ public sealed class UpdateWindow : Window
         }
         catch (Exception e)
         {
-            ShowError(new UpdateFailure(Cloud.Explain(e), null, Retryable: true));
+            ShowError(new UpdateFailure(Cloud.Explain(e), null, retry: true));
             return;
         }
 
@@ -779,7 +779,7 @@ public sealed class UpdateWindow : Window
 
         if (from is not null && from != to)
         {
-            Anim.To(from, OpacityProperty, 0, 140, Anim.In, onComplete: () =>
+            Anim.To(from, OpacityProperty, 0, 140, Anim.In, onDone: () =>
             {
                 // The panel is collapsed only if the state has not returned to it during the fade.
                 // Otherwise a quick back-and-forth would hide the active panel.
@@ -846,7 +846,7 @@ public sealed class UpdateWindow : Window
         Anim.To(_scale, ScaleTransform.ScaleXProperty, 0.96, 150, Anim.In);
         Anim.To(_scale, ScaleTransform.ScaleYProperty, 0.96, 150, Anim.In);
         // Close runs only after the 150 ms fade, and Closed then cleans up.
-        Anim.To(_frame, OpacityProperty, 0, 150, Anim.In, onComplete: Close);
+        Anim.To(_frame, OpacityProperty, 0, 150, Anim.In, onDone: Close);
     }
 
     // DPI 变了就重新居中；用户拖过之后就不再动它
