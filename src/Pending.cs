@@ -70,15 +70,6 @@ namespace OldSnap.Core
 }
 namespace OldSnap.Core
 {
-    public static class Lang
-    {
-        public static string T(string zh, string en) => throw new NotImplementedException();
-        public static bool Zh { get => throw new NotImplementedException(); set => throw new NotImplementedException(); }
-        public static string Code { get => throw new NotImplementedException(); set => throw new NotImplementedException(); }
-    }
-}
-namespace OldSnap.Core
-{
     public static class Languages
     {
         public static IReadOnlyList<Language> All { get => throw new NotImplementedException(); set => throw new NotImplementedException(); }
@@ -521,9 +512,6 @@ namespace OldSnap.Capture
         long _lastRaise;
         const int PenChunk = 64;
         const int DWMWA_CLOAKED = 14;
-        void AutoFix() => throw new NotImplementedException();
-        void RunTranslate() => throw new NotImplementedException();
-        void DetectQr() => throw new NotImplementedException();
         void SyncTextView(Mark m) => throw new NotImplementedException();
         static int NextDash(int dash) => throw new NotImplementedException();
         static nint GetWindow(nint hWnd, uint cmd) => throw new NotImplementedException();
@@ -752,6 +740,14 @@ namespace OldSnap.Core
     public class PixelBuf
     {
         public PixelBuf(byte[] px, int w, int h) { throw new NotImplementedException(); }
+    }
+}
+
+namespace OldSnap.Capture
+{
+    public partial class OverlayWindow
+    {
+        void RunTranslate() => throw new NotImplementedException();
     }
 }
 
