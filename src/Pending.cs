@@ -754,48 +754,6 @@ namespace OldSnap.Capture
 // ==== Issue 9: Scroll capture: the stitcher, the screen grabber and wheel, and the result window ====
 namespace OldSnap.Capture.Scroll
 {
-    public enum AutoState
-    {
-        Off, Running, UserMoving, MouseOutside
-    }
-}
-namespace OldSnap.Capture.Scroll
-{
-    public enum ScrollEnd
-    {
-        User, Cancelled, NoScroll, Error, MaxHeight, Ended
-    }
-}
-namespace OldSnap.Capture.Scroll
-{
-    public class Stitcher
-    {
-        public Stitcher(int width, int height, double scale, int maxHeight) { throw new NotImplementedException(); }
-        public byte[] Reference { get => throw new NotImplementedException(); set => throw new NotImplementedException(); }
-        public IReadOnlyList<Chunk> Chunks { get => throw new NotImplementedException(); set => throw new NotImplementedException(); }
-        public Result Add(byte[] img, int? expectedDy, byte[] still, bool cursorAtEdge, out int dy, out byte[] accepted) => throw new NotImplementedException();
-        public void AddSeam(byte[] img, byte[] still, Color accent, out byte[] accepted) => throw new NotImplementedException();
-        public bool SeenBefore() => throw new NotImplementedException();
-        public bool Full { get => throw new NotImplementedException(); set => throw new NotImplementedException(); }
-        public bool HasFrame { get => throw new NotImplementedException(); set => throw new NotImplementedException(); }
-        public int Body { get => throw new NotImplementedException(); set => throw new NotImplementedException(); }
-        public int Seams { get => throw new NotImplementedException(); set => throw new NotImplementedException(); }
-        public int TotalHeight { get => throw new NotImplementedException(); set => throw new NotImplementedException(); }
-        public BitmapSource Build() => throw new NotImplementedException();
-        public void Release() => throw new NotImplementedException();
-        public class Chunk
-        {
-            public byte[] Data { get => throw new NotImplementedException(); set => throw new NotImplementedException(); }
-            public int Rows { get => throw new NotImplementedException(); set => throw new NotImplementedException(); }
-        }
-        public enum Result
-        {
-            Failed, Behind, Appended, NoChange
-        }
-    }
-}
-namespace OldSnap.Capture.Scroll
-{
     public static class ScrollNative
     {
         public static bool Wheel(int notches) => throw new NotImplementedException();
@@ -806,14 +764,6 @@ namespace OldSnap.Capture.Scroll
             public bool Grab(byte[] dst) => throw new NotImplementedException();
             public void Dispose() => throw new NotImplementedException();
         }
-    }
-}
-namespace OldSnap.Capture.Scroll
-{
-    public static class ScrollResultWindow
-    {
-        public static void Open(BitmapSource bmp, int seams, bool hitMax) => throw new NotImplementedException();
-        public static void SavedTo(BitmapSource bmp, string path) => throw new NotImplementedException();
     }
 }
 
