@@ -100,7 +100,8 @@ public sealed class AppSettings
 
     // ---------------- 读写
 
-    static readonly JsonSerializerOptions Opts = new() { WriteIndented = true };
+    // 路径里的中文和快捷键里的 "+" 原样写，文件人能看懂
+    static readonly JsonSerializerOptions Opts = new() { WriteIndented = true, Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 
     /// <summary>读设置；文件不在或读不出来就用默认值。界面语言在这里定下来（改了要重启才生效）。</summary>
     public static AppSettings Load()
