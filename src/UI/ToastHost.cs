@@ -207,7 +207,7 @@ public static class ToastHost
         public void Progress(double fraction, string? body)
         {
             if (_closed || _track.Visibility != Visibility.Visible) return;
-            if (body != null) SetBody(body);
+            if (body != null) { SetBody(body); Layout(); }
             if (fraction < 0)
             {
                 Anim.Set(_fillScale, ScaleTransform.ScaleXProperty, 1);
@@ -218,7 +218,6 @@ public static class ToastHost
                 _fill.BeginAnimation(UIElement.OpacityProperty, null);
                 Anim.To(_fillScale, ScaleTransform.ScaleXProperty, Math.Min(1, fraction), 200);
             }
-            Layout();
         }
 
         public void Close()
