@@ -54,10 +54,7 @@ public sealed class ElementFinder
             TaskCreationOptions.LongRunning, TaskScheduler.Default);
     }
 
-    public void Cancel()
-    {
-        _cts.Cancel();
-    }
+    public void Cancel() => _cts.Cancel();
 
     /// <summary>
     /// 点下面一层套一层的目标，最里面的在前：控件……→ 窗口 → 整个屏幕。都裁到本屏，
