@@ -36,9 +36,9 @@ public partial class OverlayWindow
         {
             var lines = await EnsureOcrAsync(showMarks: false);
             if (lines == null || cts.IsCancellationRequested) return;
-            if (lines.Count == 0) { ShowTransChip(Lang.T("这块区域里没有识别到文字", "No text found in this area")); return; }
-
             var blocks = InPlaceTranslate.Group(lines.Select(l => new TLine { Text = l.Text, X = l.Box.X, Y = l.Box.Y, W = l.Box.Width, H = l.Box.Height }));
+            if (blocks.Count == 0) { ShowTransChip(Lang.T("这块区域里没有识别到文字", "No text found in this area")); return; }
+
             ShowTransChip(Lang.T("正在翻译…", "Translating…"));
             // 一段一行送过去，译文也一段一行回来
             var result = await Cloud.AskAsync("translate", string.Join("\n", blocks.Select(b => b.Text())), cts.Token, targetLang: target);
