@@ -834,65 +834,6 @@ namespace OldSnap.Record
     }
 }
 
-// ==== Issue 11: Updates: the update manifest, the download job and its progress ====
-namespace OldSnap.Core
-{
-    public class UpdateInfo
-    {
-        public string Version { get => throw new NotImplementedException(); set => throw new NotImplementedException(); }
-        public string Url { get => throw new NotImplementedException(); set => throw new NotImplementedException(); }
-        public string Sha256 { get => throw new NotImplementedException(); set => throw new NotImplementedException(); }
-        public string Signature { get => throw new NotImplementedException(); set => throw new NotImplementedException(); }
-        public string NotesZh { get => throw new NotImplementedException(); set => throw new NotImplementedException(); }
-        public string NotesEn { get => throw new NotImplementedException(); set => throw new NotImplementedException(); }
-        public string Channel { get => throw new NotImplementedException(); set => throw new NotImplementedException(); }
-        public bool Mandatory { get => throw new NotImplementedException(); set => throw new NotImplementedException(); }
-        public bool BelowMinVersion { get => throw new NotImplementedException(); set => throw new NotImplementedException(); }
-        public long Size { get => throw new NotImplementedException(); set => throw new NotImplementedException(); }
-        public bool Trusted { get => throw new NotImplementedException(); set => throw new NotImplementedException(); }
-        public string Notes { get => throw new NotImplementedException(); set => throw new NotImplementedException(); }
-    }
-}
-namespace OldSnap.Core
-{
-    public class UpdateProgress
-    {
-        public long Received { get => throw new NotImplementedException(); set => throw new NotImplementedException(); }
-        public long Total { get => throw new NotImplementedException(); set => throw new NotImplementedException(); }
-        public double BytesPerSecond { get => throw new NotImplementedException(); set => throw new NotImplementedException(); }
-        public double Fraction { get => throw new NotImplementedException(); set => throw new NotImplementedException(); }
-        public string Stats() => throw new NotImplementedException();
-    }
-}
-namespace OldSnap.Core
-{
-    public class UpdateJob
-    {
-        public UpdateJob(UpdateInfo info) { throw new NotImplementedException(); }
-        public UpdateInfo Info { get => throw new NotImplementedException(); set => throw new NotImplementedException(); }
-        public Stages Stage { get => throw new NotImplementedException(); set => throw new NotImplementedException(); }
-        public bool Running { get => throw new NotImplementedException(); set => throw new NotImplementedException(); }
-        public UpdateProgress Progress { get => throw new NotImplementedException(); set => throw new NotImplementedException(); }
-        public Exception Error { get => throw new NotImplementedException(); set => throw new NotImplementedException(); }
-        public string File { get => throw new NotImplementedException(); set => throw new NotImplementedException(); }
-        public event Action? Changed;
-        public void Run() => throw new NotImplementedException();
-        public void Cancel() => throw new NotImplementedException();
-        public enum Stages
-        {
-            Downloading, Verifying, Ready, Failed, Cancelled
-        }
-    }
-}
-namespace OldSnap.Core
-{
-    public class UpdateFailure : Exception
-    {
-        public UpdateFailure(string message, string detail = null, bool retry = false) { throw new NotImplementedException(); }
-        public string Detail { get => throw new NotImplementedException(); set => throw new NotImplementedException(); }
-    }
-}
-
 // ==== Issue 12: Installer and uninstaller: their result, progress bar, badges and shell calls ====
 namespace OldSnap.Setup
 {
