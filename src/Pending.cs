@@ -834,69 +834,6 @@ namespace OldSnap.Record
     }
 }
 
-// ==== Issue 12: Installer and uninstaller: their result, progress bar, badges and shell calls ====
-namespace OldSnap.Setup
-{
-    public enum SetupResult
-    {
-        Cancelled, Installed, Portable
-    }
-}
-namespace OldSnap.Setup
-{
-    public class SmoothProgress : FrameworkElement
-    {
-        public StageText Stage { get => throw new NotImplementedException(); set => throw new NotImplementedException(); }
-        public double Target { get => throw new NotImplementedException(); set => throw new NotImplementedException(); }
-        public void Begin(double seconds) => throw new NotImplementedException();
-        public Task FinishAsync() => throw new NotImplementedException();
-        public void Stop() => throw new NotImplementedException();
-        public class StageText
-        {
-            public void Set(string text, bool animate) => throw new NotImplementedException();
-        }
-    }
-}
-namespace OldSnap.Setup
-{
-    public class CheckBadge : FrameworkElement
-    {
-        public CheckBadge(double size) { throw new NotImplementedException(); }
-        public void Play(double delayMs) => throw new NotImplementedException();
-    }
-}
-namespace OldSnap.Setup
-{
-    public class ErrorBadge : FrameworkElement
-    {
-        public ErrorBadge(double size) { throw new NotImplementedException(); }
-        public void Play(double delayMs) => throw new NotImplementedException();
-    }
-}
-namespace OldSnap.Setup
-{
-    internal static class SetupNative
-    {
-        public const uint SHCNE_ASSOCCHANGED = 0x08000000;
-        public static void SHChangeNotify(uint eventId, uint flags, nint item1, nint item2) => throw new NotImplementedException();
-        public class CShellLink
-        {
-        }
-        public interface IShellLinkW
-        {
-            void SetPath(string path);
-            void SetArguments(string args);
-            void SetWorkingDirectory(string dir);
-            void SetIconLocation(string path, int index);
-            void SetDescription(string text);
-        }
-        public interface IPersistFileW
-        {
-            void Save(string file, bool remember);
-        }
-    }
-}
-
 // ==== Issue 13: The first-run welcome window ====
 namespace OldSnap.UI
 {

@@ -1,0 +1,9 @@
+namespace OldSnap.Setup;
+
+/// <summary>安装向导的结局。</summary>
+public enum SetupResult
+{
+    Cancelled,
+    Installed,
+    Portable
+}
