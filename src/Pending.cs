@@ -833,17 +833,3 @@ namespace OldSnap.Record
         public void Abort() => throw new NotImplementedException();
     }
 }
-
-// ==== Issue 13: The first-run welcome window ====
-namespace OldSnap.UI
-{
-    public static class WelcomeWindow
-    {
-        public static bool IsOpen { get => throw new NotImplementedException(); set => throw new NotImplementedException(); }
-        public static void Open() => throw new NotImplementedException();
-    }
-}
-namespace OldSnap.Onboarding
-{
-}
-
