@@ -10,20 +10,18 @@ namespace OldSnap.Onboarding;
 
 /// <summary>欢迎窗里的一页：大标题、一句说明，下面是这一页要设的东西。
 /// 改动当场生效、当场存，和设置窗里那一项是同一回事。</summary>
-internal abstract class WelcomePage
+internal abstract class WelcomePage(string heading, string lede)
 {
     protected static AppSettings S => App.Settings;
-    protected abstract string Heading { get; }
-    protected abstract string Lede { get; }
     protected abstract UIElement Body();
 
     public StackPanel Build()
     {
         var col = new StackPanel();
-        col.Children.Add(Ob.Title(Heading, 24));
-        var lede = Ob.Body(Lede);
-        lede.Margin = new Thickness(0, 8, 0, 24);
-        col.Children.Add(lede);
+        col.Children.Add(Ob.Title(heading, 24));
+        var sub = Ob.Body(lede);
+        sub.Margin = new Thickness(0, 8, 0, 24);
+        col.Children.Add(sub);
         col.Children.Add(Body());
         Ob.Stagger(col, 90, 60, 8);
         return col;
@@ -48,13 +46,11 @@ internal abstract class WelcomePage
 }
 
 /// <summary>登录（可以跳过）。登好了就自己翻到下一页。</summary>
-internal sealed class SignInPage(Action signedIn) : WelcomePage
+internal sealed class SignInPage(Action signedIn) : WelcomePage(
+    Lang.T("欢迎使用 OldSnap", "Welcome to OldSnap"),
+    Lang.T("登录后能用 AI：识别文字自动纠错、原图翻译、对着截图提问。不登录也行，截图、标注、识别文字、贴图、录屏都照常能用。",
+           "Sign in for the AI features: text fixes, in-place translation and asking about a shot. Capture, annotate, recognize text, pin and record all work without an account."))
 {
-    protected override string Heading => Lang.T("欢迎使用 OldSnap", "Welcome to OldSnap");
-    protected override string Lede => Lang.T(
-        "登录后能用 AI：识别文字自动纠错、原图翻译、对着截图提问。不登录也行，截图、标注、识别文字、贴图、录屏都照常能用。",
-        "Sign in for the AI features: text fixes, in-place translation and asking about a shot. Capture, annotate, recognize text, pin and record all work without an account.");
-
     protected override UIElement Body()
     {
         if (Cloud.SignedIn)
@@ -79,13 +75,11 @@ internal sealed class SignInPage(Action signedIn) : WelcomePage
 }
 
 /// <summary>外观：界面深浅和强调色。</summary>
-internal sealed class LookPage : WelcomePage
+internal sealed class LookPage() : WelcomePage(
+    Lang.T("挑个顺眼的样子", "Pick a look"),
+    Lang.T("设置、登录、引导这些窗口的深浅和强调色。以后在「设置 → 通用」里随时能改。",
+           "Light or dark, and an accent color, for settings, sign-in and these guides. You can change them any time in Settings → General."))
 {
-    protected override string Heading => Lang.T("挑个顺眼的样子", "Pick a look");
-    protected override string Lede => Lang.T(
-        "设置、登录、引导这些窗口的深浅和强调色。以后在「设置 → 通用」里随时能改。",
-        "Light or dark, and an accent color, for settings, sign-in and these guides. You can change them any time in Settings → General.");
-
     protected override UIElement Body()
     {
         // Same order and stored values as Settings → General: 0 System, 1 Light, 2 Dark.
@@ -129,13 +123,11 @@ internal sealed class LookPage : WelcomePage
 }
 
 /// <summary>四个全局快捷键，和「设置 → 快捷键」里同样的录制框。</summary>
-internal sealed class HotkeysPage : WelcomePage
+internal sealed class HotkeysPage() : WelcomePage(
+    Lang.T("快捷键", "Hotkeys"),
+    Lang.T("点一下框，按下新的组合就行。被别的软件占用会马上提示，并给出几个现在可用的组合。",
+           "Click a box and press a new combination. If another app has it, you'll see a few free alternatives."))
 {
-    protected override string Heading => Lang.T("快捷键", "Hotkeys");
-    protected override string Lede => Lang.T(
-        "点一下框，按下新的组合就行。被别的软件占用会马上提示，并给出几个现在可用的组合。",
-        "Click a box and press a new combination. If another app has it, you'll see a few free alternatives.");
-
     protected override UIElement Body()
     {
         // The fallbacks after the getter and setter are the ones Settings → Hotkeys offers.
@@ -153,13 +145,11 @@ internal sealed class HotkeysPage : WelcomePage
 }
 
 /// <summary>开机启动。</summary>
-internal sealed class StartupPage : WelcomePage
+internal sealed class StartupPage() : WelcomePage(
+    Lang.T("开机时自动运行", "Start with Windows"),
+    Lang.T("开着的话，登录 Windows 后 OldSnap 就在托盘里等着，按快捷键就能截图。",
+           "With this on, OldSnap waits in the tray after you sign in to Windows, ready for your hotkey."))
 {
-    protected override string Heading => Lang.T("开机时自动运行", "Start with Windows");
-    protected override string Lede => Lang.T(
-        "开着的话，登录 Windows 后 OldSnap 就在托盘里等着，按快捷键就能截图。",
-        "With this on, OldSnap waits in the tray after you sign in to Windows, ready for your hotkey.");
-
     protected override UIElement Body()
     {
         var sw = new ToggleButton { Style = Ob.S("W.Switch"), IsChecked = S.AutoStart };
