@@ -33,9 +33,11 @@ public sealed class UpdateJob
 
     public void Cancel()
     {
-        if (!Running) return;
+        if (!Running || _cts.IsCancellationRequested) return;
         _cts.Cancel();
-        Post(() => Finish(Stages.Cancelled, null));
+        // Raised later, never inside Cancel: a handler that starts a new download (the forced update window
+        // does) would otherwise run in the middle of Updater.StartDownload cancelling the old job.
+        Post(() => Finish(Stages.Cancelled, null), later: true);
     }
 
     private async Task RunAsync()
@@ -53,7 +55,8 @@ public sealed class UpdateJob
                 () => Post(() => { if (Stage == Stages.Downloading) { Stage = Stages.Verifying; Raise(); } })));
             Post(() =>
             {
-                if (!Running) return;
+                // A cancel that came in while the result was on its way wins.
+                if (!Running || _cts.IsCancellationRequested) return;
                 File = file;
                 Finish(Stages.Ready, null);
             });
@@ -84,9 +87,9 @@ public sealed class UpdateJob
         Updater.RaiseChanged();
     }
 
-    private void Post(Action a)
+    private void Post(Action a, bool later = false)
     {
-        if (_ui == null || SynchronizationContext.Current == _ui) a();
+        if (_ui == null || (!later && SynchronizationContext.Current == _ui)) a();
         else _ui.Post(_ => a(), null);
     }
 
