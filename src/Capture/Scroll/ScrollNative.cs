@@ -56,7 +56,7 @@ public static class ScrollNative
     {
         readonly int _x, _y, _w, _h;
         readonly uint _rop;
-        nint _screen, _dc, _bmp, _old;
+        nint _dc, _bmp, _old;
         nint _cursor;
         int _hotX, _hotY;
 
@@ -65,11 +65,10 @@ public static class ScrollNative
         {
             _x = x; _y = y; _w = Math.Max(1, width); _h = Math.Max(1, height);
             _rop = layered ? SRCCOPY | CAPTUREBLT : SRCCOPY;
-            _screen = GetDC(0);
-            _dc = CreateCompatibleDC(_screen);
+            _dc = CreateCompatibleDC(0);
             // A negative height makes the DIB top-down, so its rows are already in buffer order.
             var bi = new BITMAPINFOHEADER { biSize = Marshal.SizeOf<BITMAPINFOHEADER>(), biWidth = _w, biHeight = -_h, biPlanes = 1, biBitCount = 32 };
-            _bmp = _screen == 0 || _dc == 0 ? 0 : CreateDIBSection(_screen, ref bi, 0, out Bits, 0, 0);
+            _bmp = _dc == 0 ? 0 : CreateDIBSection(0, ref bi, 0, out Bits, 0, 0);
             if (_bmp == 0)
             {
                 Dispose();
@@ -96,7 +95,11 @@ public static class ScrollNative
         /// <summary>BitBlt of the region into the DIB. False on the secure desktop, a mode switch and the like.</summary>
         internal bool Blt()
         {
-            bool ok = BitBlt(_dc, 0, 0, _w, _h, _screen, _x, _y, _rop);
+            // The screen DC is taken per grab, so the grabber holds no DC tied to a thread or a display mode.
+            var screen = GetDC(0);
+            if (screen == 0) return false;
+            bool ok = BitBlt(_dc, 0, 0, _w, _h, screen, _x, _y, _rop);
+            ReleaseDC(0, screen);
             GdiFlush();
             return ok;
         }
@@ -134,7 +137,6 @@ public static class ScrollNative
             if (_old != 0) { SelectObject(_dc, _old); _old = 0; }
             if (_bmp != 0) { DeleteObject(_bmp); _bmp = 0; }
             if (_dc != 0) { DeleteDC(_dc); _dc = 0; }
-            if (_screen != 0) { ReleaseDC(0, _screen); _screen = 0; }
         }
     }
 }
