@@ -91,8 +91,10 @@ public partial class App : Application
         // The mutex is requested as initially owned; createdNew is false when another process
         // already holds the name, and only a takeover launch waits up to 6 seconds for it instead
         // of giving up at once.
-        _mutex = new Mutex(true, "OldSnap.SingleInstance.v1", out var createdNew);
-        if (!createdNew && takeover)
+        bool createdNew;
+        try { _mutex = new Mutex(true, "OldSnap.SingleInstance.v1", out createdNew); }
+        catch (UnauthorizedAccessException) { createdNew = false; }   // 已有实例以管理员身份在跑，没提升的进程打不开它
+        if (!createdNew && takeover && _mutex != null)
         {
             try { createdNew = _mutex.WaitOne(TimeSpan.FromSeconds(6)); }
             catch (AbandonedMutexException) { createdNew = true; }  // 上一个实例退得急，互斥体是被遗弃的
