@@ -78,7 +78,9 @@ public static class Anim
     {
         if (double.IsNaN(current) || double.IsInfinity(current)) return target;
         double k = 1 - Math.Exp(-dt / Math.Max(1e-6, tau * Scale));
-        return current + (target - current) * k;
+        double next = current + (target - current) * k;
+        // The last thousandth is invisible; landing on the target exactly lets callers that wait for equality stop.
+        return Math.Abs(target - next) < 1e-3 ? target : next;
     }
 
     public static Rect Approach(Rect current, Rect target, double dt, double tau)

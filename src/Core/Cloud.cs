@@ -150,11 +150,15 @@ public static class Cloud
     }
 
     /// <summary>配置每次运行拿一次就够了。</summary>
-    public static async Task EnsureConfigAsync()
+    /// <remarks>Offline the task fails and a caller that awaits it sees why; one that only hangs a
+    /// continuation on it (the overlay's AI panel) leaves no unobserved exception behind.</remarks>
+    public static Task EnsureConfigAsync()
     {
-        if (_configLoaded) return;
-        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
-        await ConfigAsync(cts.Token);
+        if (_configLoaded) return Task.CompletedTask;
+        var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+        var t = ConfigAsync(cts.Token);
+        t.ContinueWith(f => { cts.Dispose(); _ = f.Exception; }, TaskScheduler.Default);
+        return t;
     }
 
     public static Task<JsonElement> CheckUpdateAsync(string channel, CancellationToken ct) =>

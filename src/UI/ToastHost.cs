@@ -72,7 +72,7 @@ public static class ToastHost
             Title = "OldSnap Toast", Content = Stack,
             FontFamily = (FontFamily)Application.Current.FindResource("UiFont"),
         };
-        w.SourceInitialized += (_, _) => { Screens.MakeNoActivate(w); Screens.MakeToolWindow(w); };
+        w.SourceInitialized += (_, _) => { Screens.MakeNoActivate(w, false); Screens.MakeToolWindow(w); };
         Hwnd = new WindowInteropHelper(w).EnsureHandle();
         return _win = w;
     }
