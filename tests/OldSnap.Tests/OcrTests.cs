@@ -18,10 +18,11 @@ public class OcrTests
     static readonly Lazy<PpOcrEngine> Engine = new(() =>
         new PpOcrEngine(Model("OldSnap.Ocr.det.onnx"), Model("OldSnap.Ocr.rec.onnx"), Model("OldSnap.Ocr.cls.onnx"), 2));
 
-    /// <summary>ocr-words.pbm: "Hello World" over "Quick brown fox", black on white, 240 x 76 (1-bit PBM).</summary>
-    static BgraImage Words(bool upsideDown)
+    /// <summary>A 1-bit PBM, black on white: ocr-words.pbm is "Hello World" over "Quick brown fox" (240 x 76),
+    /// ocr-chinese.pbm "识别文字测试，中文内容。" in Noto Sans CJK SC (260 x 44).</summary>
+    static BgraImage Load(string file, bool upsideDown)
     {
-        var f = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "ocr-words.pbm"));
+        var f = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, file));
         var head = System.Text.Encoding.ASCII.GetString(f, 0, 16).Split((char[])[' ', '\n'], 4);
         int w = int.Parse(head[1]), h = int.Parse(head[2]), start = head[0].Length + head[1].Length + head[2].Length + 3;
         var px = new byte[w * h * 4];
@@ -37,15 +38,15 @@ public class OcrTests
     }
 
     [Theory]
-    [InlineData(false)]
-    [InlineData(true)]     // the orientation classifier turns it back
-    public void EngineReadsEachLineWithItsCharacterBoxes(bool upsideDown)
+    [InlineData("ocr-words.pbm", false, "Hello World|Quick brown fox")]
+    [InlineData("ocr-words.pbm", true, "Quick brown fox|Hello World")]     // the orientation classifier turns it back
+    [InlineData("ocr-chinese.pbm", false, "识别文字测试，中文内容。")]      // characters from the embedded dictionary
+    public void EngineReadsEachLineWithItsCharacterBoxes(string file, bool upsideDown, string expected)
     {
-        var img = Words(upsideDown);
+        var img = Load(file, upsideDown);
         var lines = Engine.Value.Recognize(img).OrderBy(l => l.Bounds.Y0).ToList();
 
-        Assert.Equal(upsideDown ? ["Quick brown fox", "Hello World"] : ["Hello World", "Quick brown fox"],
-                     lines.Select(l => string.Concat(l.Chars)));
+        Assert.Equal(expected.Split('|'), lines.Select(l => string.Concat(l.Chars)));
         foreach (var l in lines)
         {
             Assert.InRange(l.Confidence, 0.5f, 1f);
@@ -74,7 +75,5 @@ public class OcrTests
         // This throw is what makes OcrService fall back to Windows OCR for the session.
         byte[] det = Model("OldSnap.Ocr.det.onnx"), rec = Model("OldSnap.Ocr.rec.onnx");
         Assert.ThrowsAny<Exception>(() => new PpOcrEngine(det[..(det.Length / 2)], rec, null, 1));
-        // A rec model without its character list in the metadata cannot decode anything.
-        Assert.Throws<InvalidDataException>(() => new PpOcrEngine(det, det, null, 1));
     }
 }
