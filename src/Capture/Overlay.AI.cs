@@ -212,6 +212,7 @@ public partial class OverlayWindow
         _lineMarks.Clear();
         _pickedLines.Clear();
         _selChipCount = -1;
+        Fade(SelChip, 0, 120);
         Marks.IsHitTestVisible = true;   // 标记层接收点击
         for (int i = 0; i < _ocrLines!.Count; i++)
         {

@@ -186,12 +186,13 @@ namespace OldSnap.Capture
             TextShell(m).BorderBrush = Brushes.Transparent;
             RenderText(m);
             // A mark not yet in _marks was created by StartText and has no undo history; emptying
-            // it just drops the element.
+            // it just drops the element. An existing mark gets its text back before it is deleted,
+            // so undo restores the text it had before the edit.
             bool isNew = !_marks.Contains(m);
             if (string.IsNullOrWhiteSpace(m.Text))
             {
                 if (isNew) Ann.Children.Remove(m.El);
-                else DeleteMark(m);
+                else { m.Restore(_editingBefore); DeleteMark(m); }
             }
             else if (isNew)
             {

@@ -214,11 +214,12 @@ public partial class OverlayWindow : Window
             }
         }
         paint.Cancel();                                                      // 失败/取消也别留定时器在后台唤醒 UI 线程
+        // A newer proofread owns the view now, its spinner and shimmer included, so this one must
+        // not stop, restore or overwrite them. Closing the OCR panel stops them itself.
+        if (cts.IsCancellationRequested) return;
         OcrBadgeSpin.BeginAnimation(RotateTransform.AngleProperty, null);
         ShimmerMove.BeginAnimation(TranslateTransform.XProperty, null);
         Shimmer.Visibility = Visibility.Collapsed;
-        // A newer proofread owns the view now, so this one must not restore or overwrite it.
-        if (cts.IsCancellationRequested) return;
         // An empty or failed result falls back to the original text and hides the badge.
         if (!ok || fixedText.ToString().Trim().Length == 0)
         {

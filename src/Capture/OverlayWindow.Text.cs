@@ -140,6 +140,7 @@ public partial class OverlayWindow
         try { _fixCts?.Cancel(); } catch { }
         OcrBadgeSpin.BeginAnimation(RotateTransform.AngleProperty, null);
         ShimmerMove.BeginAnimation(TranslateTransform.XProperty, null);
+        Shimmer.Visibility = Visibility.Collapsed;
         // Spinner and shimmer animations are stopped even when the panel is already hidden.
         if (!_ocrShown && Marks.Children.Count == 0) return;
         _ocrShown = false;

@@ -32,8 +32,9 @@ namespace OldSnap.Core
         {
             if (translucent)
             {
-                // This changes the caller's effect object, so passing the same effect twice
-                // doubles it twice.
+                // A copy takes the doubled opacity, so an effect shared by several cards, or a
+                // frozen one, is left as the caller made it.
+                fx = fx.Clone();
                 fx.Opacity = System.Math.Min(1.0, fx.Opacity * 2.0);
             }
             var shadow = new Border
@@ -62,6 +63,10 @@ namespace OldSnap.Core
         public static Grid Wrap(FrameworkElement card, DropShadowEffect fx,
                                 double radius, bool translucent = false)
         {
+            // A card already in a panel leaves it here, and the wrapper goes in at its index.
+            var parent = card.Parent as Panel;
+            int slot = parent?.Children.IndexOf(card) ?? -1;
+            parent?.Children.RemoveAt(slot);
             var wrap = new Grid
             {
                 Margin = card.Margin,
@@ -83,6 +88,7 @@ namespace OldSnap.Core
             // The shadow goes in first so it draws beneath the card.
             wrap.Children.Add(Make(fx, radius, translucent));
             wrap.Children.Add(card);
+            parent?.Children.Insert(slot, wrap);
             return wrap;
         }
     }

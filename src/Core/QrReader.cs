@@ -33,8 +33,8 @@ public static class QrReader
     {
         try
         {
-            // Bgr32 and Bgra32 both use 4 bytes per pixel in B,G,R order, so either can be passed
-            // as BGRA32 without conversion.
+            // Bgr32 and Bgra32 both use 4 bytes per pixel in B,G,R order, so either is copied as
+            // is. Bgr32's fourth byte is unused (often 0), so it is read as BGR32, not as alpha.
             var bmp = src;
             if (bmp.Format != System.Windows.Media.PixelFormats.Bgra32 &&
                 bmp.Format != System.Windows.Media.PixelFormats.Bgr32)
@@ -52,7 +52,9 @@ public static class QrReader
             // Stride is w * 4 because each row is packed at 4 bytes per pixel.
             bmp.CopyPixels(pix, w * 4, 0);
             var src2 = new ZXing.RGBLuminanceSource(pix, w, h,
-                ZXing.RGBLuminanceSource.BitmapFormat.BGRA32);
+                bmp.Format == System.Windows.Media.PixelFormats.Bgr32
+                    ? ZXing.RGBLuminanceSource.BitmapFormat.BGR32
+                    : ZXing.RGBLuminanceSource.BitmapFormat.BGRA32);
             // The shared reader is locked around Decode, so calls from several threads run one
             // after another.
             lock (Lock) return Reader.Decode(src2)?.Text;

@@ -359,8 +359,9 @@ public static class Redactor
         {
             // Images over 16 million pixels (for example 4000×4000) skip QR decoding entirely.
             if ((long)px.W * px.H > 16000000L) return outp;   // 超大图不解码
-            // 按 BGRA32 格式构造亮度源
-            var lum = new RGBLuminanceSource(px.Px, px.W, px.H, RGBLuminanceSource.BitmapFormat.BGRA32);
+            // ToBgra leaves every pixel opaque except Bgr32's, whose fourth byte is unused (often
+            // 0), so the fourth byte is ignored rather than read as alpha.
+            var lum = new RGBLuminanceSource(px.Px, px.W, px.H, RGBLuminanceSource.BitmapFormat.BGR32);
             Result[] decoded;
             // A single shared reader instance is used, so decoding is serialized through QrGate.
             lock (QrGate) decoded = QrMulti.DecodeMultiple(lum);

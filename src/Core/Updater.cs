@@ -114,7 +114,7 @@ public static class Updater
             Mandatory = j.TryGetProperty("mandatory", out var mv) && mv.ValueKind == JsonValueKind.True
         };
         // The size stays 0, meaning unknown, when the field is missing or is not an integer.
-        if (j.TryGetProperty("size", out var sv) && sv.TryGetInt64(out var n)) info.Size = n;
+        if (j.TryGetProperty("size", out var sv) && sv.ValueKind == JsonValueKind.Number && sv.TryGetInt64(out var n)) info.Size = n;
         if (string.IsNullOrEmpty(info.Version)) return null;
         // 真的要强制更新才去问一次 config——普通升级这里省一轮请求。
         if (info.Mandatory)
@@ -156,7 +156,9 @@ public static class Updater
             RaiseChanged();
             if (info == null) return Lang.T("已经是最新版本 ", "You're on the latest version ") + Cloud.Version;
 
-            if (info.Mandatory)
+            // A mandatory update forces only a version below the configured minimum; otherwise it
+            // is offered like any other.
+            if (info.BelowMinVersion)
             {
                 // An unsigned mandatory update is neither forced nor installed; a manual check
                 // only shows it.

@@ -318,10 +318,10 @@ public sealed class PinWindow : Window
             _line.StrokeThickness = 1 / f; _hover.StrokeThickness = 1.5 / f;
             RenderOptions.SetBitmapScalingMode(_img, _zoom >= 2 ? BitmapScalingMode.NearestNeighbor : BitmapScalingMode.Linear);
             double bw = BarWidth();
-            // The bar is centred under max(image, bar) width. The difference between the live and
-            // laid-out centring slack keeps the bar centred under the transformed image. When the
-            // bar is wider than both, this is 0.
-            _barZoom.X = Math.Max(ImgW, bw) - bw - (Math.Max(_layoutW, bw) - bw);
+            // The bar is centred under max(image, bar) width, so it sits at half the slack. Half the
+            // difference between the live and laid-out slack keeps the bar centred under the
+            // transformed image. When the bar is wider than both, this is 0.
+            _barZoom.X = (Math.Max(ImgW, bw) - bw - (Math.Max(_layoutW, bw) - bw)) / 2;
             // The bar sits below the card in the StackPanel. Layout still uses the old height, so
             // it is pushed down by the height gained.
             _barZoom.Y = ImgH - _layoutH;
@@ -362,8 +362,8 @@ public sealed class PinWindow : Window
 
     private double BarWidth()
     {
-        // The bar width is measured once and cached. RefreshOcrBar changes its width but never
-        // resets _barW.
+        // The bar width is measured once and cached. RefreshOcrBar changes its width and resets
+        // _barW, so the next call measures again.
         if (_barW < 0) { _bar.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity)); _barW = _bar.DesiredSize.Width; }
         return _barW;
     }
@@ -430,6 +430,7 @@ public sealed class PinWindow : Window
         if (_ocrBarButton.Visibility == visible) return;
 
         _ocrBarButton.Visibility = visible;
+        _barW = -1;
         // Before the window has a handle there is nothing to resize. OnSourceInitialized measures
         // the bar with the new visibility anyway.
         if (Hwnd == IntPtr.Zero || _closing) return; // 还没上屏或正在收起

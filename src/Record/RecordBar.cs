@@ -492,6 +492,8 @@ internal sealed class RecordBar
     public void CloseNow()
     {
         _closed = true;
+        // The dot's pulse repeats forever, so it is cleared here as Close clears it.
+        _dot.BeginAnimation(UIElement.OpacityProperty, null);
         try
         {
             _collapseTimer?.Stop();

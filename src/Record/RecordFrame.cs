@@ -70,15 +70,17 @@ internal sealed class RecordFrame
         if (horiz)
         {
             // top strip: dashes in its bottom row; bottom strip: in its top row
-            root.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(g) });
+            // The sizes are physical pixels, so they are star weights: the window is placed in
+            // physical pixels and its DIP size is that divided by the display scale.
+            root.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(g, GridUnitType.Star) });
             // The columns add up to g + (r.Width + 2l) + g = r.Width + 2t, the strip width. The
             // dash column reaches l past each region edge, where the side strips' dash lines sit.
-            root.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(r.Width + 2 * l) });
-            root.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(g) });
+            root.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(r.Width + 2 * l, GridUnitType.Star) });
+            root.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(g, GridUnitType.Star) });
             // The top strip puts its dash row last and the bottom strip puts it first. Either way
             // the dashes touch the region.
-            root.RowDefinitions.Add(new RowDefinition { Height = new GridLength(side == 0 ? g : l) });
-            root.RowDefinitions.Add(new RowDefinition { Height = new GridLength(side == 0 ? l : g) });
+            root.RowDefinitions.Add(new RowDefinition { Height = new GridLength(side == 0 ? g : l, GridUnitType.Star) });
+            root.RowDefinitions.Add(new RowDefinition { Height = new GridLength(side == 0 ? l : g, GridUnitType.Star) });
             Grid.SetRow(bright, side == 0 ? 0 : 1);
             Grid.SetColumnSpan(bright, 3);
             Grid.SetRow(dash, side == 0 ? 1 : 0);
@@ -88,8 +90,8 @@ internal sealed class RecordFrame
         {
             // The left strip puts its dash column on the right and the right strip puts it on the
             // left, next to the region.
-            root.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(side == 2 ? g : l) });
-            root.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(side == 2 ? l : g) });
+            root.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(side == 2 ? g : l, GridUnitType.Star) });
+            root.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(side == 2 ? l : g, GridUnitType.Star) });
             Grid.SetColumn(bright, side == 2 ? 0 : 1);
             Grid.SetColumn(dash, side == 2 ? 1 : 0);
         }

@@ -20,6 +20,7 @@ internal sealed class UninstallWindow : SetupShell
     public bool Uninstalled { get; private set; }
 
     readonly HeroPanel _hero;
+    readonly TextBlock _title;
     readonly Button _close;
     readonly Grid _confirm;
     readonly Grid _working;
@@ -65,6 +66,7 @@ internal sealed class UninstallWindow : SetupShell
 
         // Confirm
         var title = SetupUi.Txt(Lang.T("卸载 OldSnap？", "Uninstall OldSnap?"), 22, "W.Fg", FontWeights.SemiBold);
+        _title = title;
         var body1 = new TextBlock { FontSize = 13, TextWrapping = TextWrapping.Wrap, LineHeight = 20,
             Margin = new Thickness(0, 10, 0, 0) };
         body1.SetResourceReference(TextBlock.ForegroundProperty, "W.Mut");
@@ -195,7 +197,7 @@ internal sealed class UninstallWindow : SetupShell
         Busy = true;
 
         // The close button is disabled and made click-through for the whole run; it comes back
-        // only once the goodbye step is shown.
+        // once the run has ended.
         _close.IsEnabled = false;
         _close.IsHitTestVisible = false;
         Anim.To(_close, UIElement.OpacityProperty, 0, 200, Anim.Out);
@@ -214,11 +216,13 @@ internal sealed class UninstallWindow : SetupShell
             if (!string.IsNullOrEmpty(p.Text)) _bar.Stage.Set(p.Text!, true);
         });
 
+        bool done = false;
         try
         {
             await Installer.UninstallAsync(withData, progress);
             await _bar.FinishAsync();
             await Task.Delay(Anim.T(200));
+            done = true;
         }
         catch (Exception ex)
         {
@@ -230,11 +234,19 @@ internal sealed class UninstallWindow : SetupShell
             Busy = false;
         }
 
-        // Uninstalled becomes true after the try block whether or not UninstallAsync threw.
-        Uninstalled = true;
+        // Uninstalled is true only when UninstallAsync finished. A failure goes back to the confirm
+        // step, which says so, and the user can try again or cancel.
+        Uninstalled = done;
         _close.IsEnabled = true;
         _close.IsHitTestVisible = true;
         Anim.To(_close, UIElement.OpacityProperty, 1, 260, Anim.Out);
+        if (!done)
+        {
+            _title.Text = Lang.T("卸载没有完成，再试一次？", "Uninstall didn't finish. Try again?");
+            Go(_confirm, _cancelBtn);
+            _cancelBtn.Focus();
+            return;
+        }
         Go(_bye, _doneBtn);
         _hero.Dissolve();
         _doneBtn.Focus();

@@ -1223,10 +1223,11 @@ public sealed class SettingsWindow : Window
         // is built.
         Show();
         // Updater.Changed may fire off the UI thread, so Show runs through the Dispatcher. The
-        // handler is removed when the window closes, so the static event does not keep this page
-        // alive.
+        // handler is held only while the page is shown, so the static event neither keeps a
+        // dropped page alive nor updates it; coming back shows the current state.
         var hook = new Action(() => Dispatcher.BeginInvoke(Show));
-        Updater.Changed += hook;
+        page.Loaded += (_, _) => { Updater.Changed -= hook; Updater.Changed += hook; Show(); };
+        page.Unloaded += (_, _) => Updater.Changed -= hook;
         Closed += (_, _) => Updater.Changed -= hook;
 
         var row = new StackPanel();

@@ -711,6 +711,8 @@ public sealed class UpdateWindow : Window
             ShowError(new UpdateFailure(Cloud.Explain(e), null, retry: true));
             return;
         }
+        // The window was closed during the fetch, so nothing is shown or attached to it.
+        if (_closing) return;
 
         // 不再需要更新 —— 提示一下就关掉
         if (fresh is null)
@@ -724,7 +726,7 @@ public sealed class UpdateWindow : Window
         }
 
         // 又变成可跳过的（服务端放宽了 min）也放开这扇门。
-        if (_forced && !fresh.Mandatory)
+        if (_forced && !fresh.BelowMinVersion)
         {
             Updater.ReleaseForced();
             _forced = false;

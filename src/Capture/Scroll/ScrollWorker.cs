@@ -288,6 +288,9 @@ internal sealed class ScrollWorker
                     // back to watching.
                     if (!ScrollNative.Wheel(multiplier)) { _autoWanted = false; continue; }
                     long t0 = Now;
+                    // Settle and the retry below reuse scratch, so it no longer holds the frame
+                    // that lastHash describes.
+                    cached = false;
                     bool hasStill;
                     if (!Settle(grab, ref img, ref scratch, out hasStill, ref lastHash, t0))
                     {
