@@ -199,15 +199,15 @@ namespace OldSnap.Record
         {
             try
             {
-                RecFrame req;
-                while ((req = q.Take()) != null)
+                RecFrame frame;
+                while ((frame = q.Take()) != null)
                 {
                     try
                     {
                         // After a cancel or the first Add error, frames are still taken but not
                         // encoded. The finally below returns each buffer to the queue, so the pool
                         // keeps cycling until Take yields null.
-                        if (!_gifCancel && _gifError == null) g.Add(req.Pixels, req.Ticks);
+                        if (!_gifCancel && _gifError == null) g.Add(frame.Pixels, frame.Ticks);
                     }
                     catch (Exception ex)
                     {
@@ -215,7 +215,7 @@ namespace OldSnap.Record
                         if (_gifError == null) _gifError = ex;    // 记在这里，由主线程统一收尾
                                                                   // 继续消费，别让 FrameGrabber 的输出队列被顶住
                     }
-                    finally { try { q.Return(req.Pixels); } catch { } }
+                    finally { try { q.Return(frame.Pixels); } catch { } }
                 }
             }
             catch (Exception ex)
