@@ -148,8 +148,7 @@ namespace OldSnap.Record
                 {
                     fps = Math.Max(2, Math.Min(15, App.Settings.RecordFps));
                     OutputSize(region, 1920, 1920, false, out outW, out outH);
-                    string gifPath = NewPath(folder, "gif");
-                    _path = gifPath;
+                    _path = NewPath(folder, "gif");
                 }
 
                 _format = format;
@@ -160,8 +159,7 @@ namespace OldSnap.Record
 
                 if (format == "gif")
                 {
-                    string gifPath = _path;
-                    _gif = new GifWriter(gifPath, outW, outH);
+                    _gif = new GifWriter(_path, outW, outH);
                     _gifCancel = false;
                     _gifError = null;
                     var queue = _grabber.Queue;
