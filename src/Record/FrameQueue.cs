@@ -91,8 +91,7 @@ internal sealed class FrameQueue
                     _saturatedSince = now;
                 else if (now - _saturatedSince > 10_000 && Error == null)
                 {
-                    var ex = new TimeoutException("Recording encoder did not return its buffers");
-                    Error = ex;
+                    Error = new TimeoutException("Recording encoder did not return its buffers");
                 }
                 return true;
             }
