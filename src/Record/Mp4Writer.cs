@@ -122,7 +122,7 @@ internal sealed class Mp4Writer : IDisposable
 
         // 先用 File.Create 建出目标文件，StorageFile.GetFileFromPathAsync 才能拿到它；
         // 打开的流存进 _stream 字段，保证 Dispose 时总能关掉。
-        using (var fs = File.Create(_path)) { }
+        using (File.Create(_path)) { }
         var file = await Windows.Storage.StorageFile.GetFileFromPathAsync(_path);
         _stream = await file.OpenAsync(Windows.Storage.FileAccessMode.ReadWrite);
         _transcoder = new MediaTranscoder { HardwareAccelerationEnabled = true };
