@@ -83,7 +83,7 @@ internal sealed class RecordBar
 
         // 红点灯
         _dot = new Ellipse { Width = 9, Height = 9, Fill = red, VerticalAlignment = VerticalAlignment.Center };
-        _dot.Effect = new DropShadowEffect { Color = Red, BlurRadius = GapDip, ShadowDepth = 0, Opacity = 0.85 };
+        _dot.Effect = new DropShadowEffect { Color = Red, BlurRadius = 10, ShadowDepth = 0, Opacity = 0.85 };
         var dotCell = new Grid { Width = 18, Height = 18, VerticalAlignment = VerticalAlignment.Center,
             Margin = new Thickness(4, 0, 2, 0) };
         dotCell.Children.Add(_dot);
