@@ -84,7 +84,7 @@ public sealed class PinWindow : Window
     private readonly BitmapSource _bmp;
     private readonly int _x0, _y0; // 图片在虚拟桌面上的左上角
     private readonly bool _lift;
-    private double _zoom = 1, _s = 1, _alpha = 1;
+    private double _zoom = 1, _scale = 1, _alpha = 1;
     private readonly StackPanel _stack;
     private readonly Grid _cardHost, _zoomLayer;
     private readonly Border _card;
@@ -156,7 +156,7 @@ public sealed class PinWindow : Window
 
         SourceInitialized += OnSourceInitialized;
         Loaded += OnLoaded;
-        DpiChanged += (_, e) => _s = e.NewDpi.DpiScaleX;
+        DpiChanged += (_, e) => _scale = e.NewDpi.DpiScaleX;
 
         // 鼠标在图上：按住拖动；右键菜单；滚轮缩放
         _cardHost.MouseLeftButtonDown += OnCardDown;
@@ -209,8 +209,8 @@ public sealed class PinWindow : Window
     /// Image size in DIPs: pixels * zoom / dpiScale. For example, 800 px at zoom 1 and scale 1.5
     /// gives 533.3 DIPs.
     /// </summary>
-    private double ImgW => _bmp.PixelWidth * _zoom / _s;
-    private double ImgH => _bmp.PixelHeight * _zoom / _s;
+    private double ImgW => _bmp.PixelWidth * _zoom / _scale;
+    private double ImgH => _bmp.PixelHeight * _zoom / _scale;
 
     /// <summary>按缩放重排尺寸（图、线框），并放平所有实时缩放留下的变形。</summary>
     private void ApplySize()
@@ -236,7 +236,7 @@ public sealed class PinWindow : Window
         // The height is the top margin, image and bar, plus the 4 DIP bottom margin of the
         // StackPanel.
         double hDip = M + ImgH + _bar.DesiredSize.Height + 4;
-        return ((int)Math.Ceiling(wDip * _s), (int)Math.Ceiling(hDip * _s));
+        return ((int)Math.Ceiling(wDip * _scale), (int)Math.Ceiling(hDip * _scale));
     }
 
     private void OnSourceInitialized(object sender, EventArgs e)
@@ -244,14 +244,14 @@ public sealed class PinWindow : Window
         Hwnd = Screens.Hwnd(this);
         Screens.MakeToolWindow(this);
         // Picks the monitor from the image's top-left, offset by 1 px so the point falls inside
-        // rather than on a shared edge. _s has to be known before sizing, because the window is
+        // rather than on a shared edge. _scale has to be known before sizing, because the window is
         // placed in physical pixels.
         var mon = MonitorAt(_x0 + 1, _y0 + 1);
-        _s = mon.Scale; ApplySize();
+        _scale = mon.Scale; ApplySize();
         var (wpx, hpx) = WindowPx();
         // The window sits M DIPs up and left of the image so the drop shadow and pop animation
         // have room. This keeps the image itself exactly at (_x0, _y0).
-        Screens.Place(this, (int)Math.Round(_x0 - M * _s), (int)Math.Round(_y0 - M * _s), wpx, hpx);
+        Screens.Place(this, (int)Math.Round(_x0 - M * _scale), (int)Math.Round(_y0 - M * _scale), wpx, hpx);
     }
 
     private void OnLoaded(object sender, RoutedEventArgs e)
@@ -259,9 +259,9 @@ public sealed class PinWindow : Window
         double dpi = VisualTreeHelper.GetDpi(this).DpiScaleX;
         // Once loaded, WPF's DPI can differ from the monitor guess, for example when the window
         // lands on another monitor. In that case it re-sizes and re-places.
-        if (Math.Abs(dpi - _s) > 0.001) { _s = dpi; ApplySize(); }
+        if (Math.Abs(dpi - _scale) > 0.001) { _scale = dpi; ApplySize(); }
         var (wpx, hpx) = WindowPx();
-        Screens.Place(this, (int)Math.Round(_x0 - M * _s), (int)Math.Round(_y0 - M * _s), wpx, hpx);
+        Screens.Place(this, (int)Math.Round(_x0 - M * _scale), (int)Math.Round(_y0 - M * _scale), wpx, hpx);
         Place(_line);
         Place(_hover);
 
@@ -296,8 +296,8 @@ public sealed class PinWindow : Window
         // percentage chip.
         if (Math.Abs(z - _zoom) < 0.0001) { Chip($"{Math.Round(z * 100)}%"); return; }
         var r = Screens.RectOf(this); // 窗口目前的物理区域
-        double l0 = r.Left + M * _s, t0 = r.Top + M * _s;
-        POINT a = anchor ?? new POINT { X = (int)(l0 + ImgW * _s / 2), Y = (int)(t0 + ImgH * _s / 2) };
+        double l0 = r.Left + M * _scale, t0 = r.Top + M * _scale;
+        POINT a = anchor ?? new POINT { X = (int)(l0 + ImgW * _scale / 2), Y = (int)(t0 + ImgH * _scale / 2) };
         double old = _zoom, ratio = z / old;
         // Left and top are in physical pixels. l0 and t0 already add the M margin, so the image's
         // own origin is what scales about the anchor.
@@ -307,7 +307,7 @@ public sealed class PinWindow : Window
         // is anchor - (anchor - oldTopLeft) * ratio. For example, anchor X 500, old left 300 and
         // ratio 1.1 give a new left of 280. The window origin then sits M DIPs, scaled to pixels,
         // up and left of the image.
-        int X = (int)Math.Round(left - M * _s), Y = (int)Math.Round(top - M * _s);
+        int X = (int)Math.Round(left - M * _scale), Y = (int)Math.Round(top - M * _scale);
         if (live && _layoutW > 0 && _layoutH > 0)
         {
             // 实时缩放：只用变换上屏，停下后再补一次精确重排（很多贴图缩着时不画细节更省）
@@ -499,7 +499,7 @@ public sealed class PinWindow : Window
             _marks.Children.Clear();
             // OCR boxes are in bitmap pixels. Multiplying by zoom/scale maps them onto the
             // displayed image in DIPs.
-            double k = _zoom / _s; // 物理像素 → 设备无关
+            double k = _zoom / _scale; // 物理像素 → 设备无关
             int i = 0;
             foreach (var line in lines)
             {
@@ -552,7 +552,7 @@ public sealed class PinWindow : Window
             var r = Screens.RectOf(this);
             // The new pin goes 12 DIPs right of this image, top-aligned with it, at this pin's
             // scale.
-            int X = (int)Math.Round(r.Left + (M + ImgW + 12) * _s), Y = (int)Math.Round(r.Top + M * _s);
+            int X = (int)Math.Round(r.Left + (M + ImgW + 12) * _scale), Y = (int)Math.Round(r.Top + M * _scale);
             Create(img, X, Y, true);
             Output.CopyText(result);
             busy.Done(Lang.T("翻译好了", "Translated"), Lang.T("译成" + Languages.Name(target) + "，已贴在右边并复制", "To " + Languages.Name(target) + ", pinned on the right and copied"));
@@ -597,7 +597,7 @@ public sealed class PinWindow : Window
             { busy.Fail(Lang.T("AI 没有返回内容", "AI returned nothing"), Lang.T("再试一次通常就好", "Trying again usually works"), AiSee); return; }
             var picked = RenderText(result);
             var r = Screens.RectOf(this);
-            int X = (int)Math.Round(r.Left + (M + ImgW + 12) * _s), Y = (int)Math.Round(r.Top + M * _s);
+            int X = (int)Math.Round(r.Left + (M + ImgW + 12) * _scale), Y = (int)Math.Round(r.Top + M * _scale);
             Create(picked, X, Y, true);
             Output.CopyText(result);
             busy.Done(Lang.T("看好了", "Done"), Lang.T("讲解贴在右边，也复制好了", "Pinned on the right and copied"));
@@ -617,7 +617,7 @@ public sealed class PinWindow : Window
         var r = Screens.RectOf(this);
         // Records the image's on-screen top-left, not the window's, so the pin can be reopened at
         // the same spot.
-        Pins.LastClosed = new Shot { Bitmap = _bmp, X = (int)Math.Round(r.Left + M * _s), Y = (int)Math.Round(r.Top + M * _s) };
+        Pins.LastClosed = new Shot { Bitmap = _bmp, X = (int)Math.Round(r.Left + M * _scale), Y = (int)Math.Round(r.Top + M * _scale) };
         Anim.To(_cardScale, ScaleTransform.ScaleXProperty, 0.94, 190, Anim.In);
         Anim.To(_cardScale, ScaleTransform.ScaleYProperty, 0.94, 190, Anim.In);
         // The pin is removed from Pins.All and closed only when the fade finishes. _closing blocks
