@@ -595,10 +595,10 @@ public sealed class PinWindow : Window
             var result = await Cloud.AskAsync("see", ocr, cts.Token, img: img.Base64);
             if (string.IsNullOrWhiteSpace(result))
             { busy.Fail(Lang.T("AI 没有返回内容", "AI returned nothing"), Lang.T("再试一次通常就好", "Trying again usually works"), AiSee); return; }
-            var picked = RenderText(result);
+            var rendered = RenderText(result);
             var r = Screens.RectOf(this);
             int X = (int)Math.Round(r.Left + (M + ImgW + 12) * _scale), Y = (int)Math.Round(r.Top + M * _scale);
-            Create(picked, X, Y, true);
+            Create(rendered, X, Y, true);
             Output.CopyText(result);
             busy.Done(Lang.T("看好了", "Done"), Lang.T("讲解贴在右边，也复制好了", "Pinned on the right and copied"));
         }
