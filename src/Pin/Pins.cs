@@ -45,6 +45,6 @@ public static class Pins
         // Cleared before reopening, so only one closed pin is kept and a second call shows the
         // toast.
         LastClosed = null;
-        PinWindow.Create(s.Bitmap, (int)s.X, (int)s.Y, true);
+        PinWindow.Create(s.Bitmap, s.X, s.Y, true);
     }
 }
