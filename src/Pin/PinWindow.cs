@@ -180,7 +180,7 @@ public sealed class PinWindow : Window
         row.Children.Add(BarButton("I.Save", Lang.T("保存   Ctrl+S", "Save   Ctrl+S"), Save));
         row.Children.Add(BarButton("I.Fit", Lang.T("原始大小   Ctrl+0", "Actual size   Ctrl+0"), () => ZoomTo(1)));
         row.Children.Add(BarButton("I.Close", Lang.T("关闭   Esc", "Close   Esc"), CloseAnimated));
-        var bar = new Border
+        return new Border
         {
             Background = new SolidColorBrush(Color.FromArgb(235, 22, 24, 27)),
             BorderBrush = new SolidColorBrush(Color.FromArgb(23, 255, 255, 255)),
@@ -190,7 +190,6 @@ public sealed class PinWindow : Window
             RenderTransform = new TransformGroup { Children = { _barMove, _barZoom } },
             Child = row
         };
-        return bar;
     }
 
     private Button BarButton(string icon, string tip, Action click)
@@ -298,7 +297,7 @@ public sealed class PinWindow : Window
         var r = Screens.RectOf(this); // 窗口目前的物理区域
         double l0 = r.Left + M * _scale, t0 = r.Top + M * _scale;
         POINT a = anchor ?? new POINT { X = (int)(l0 + ImgW * _scale / 2), Y = (int)(t0 + ImgH * _scale / 2) };
-        double old = _zoom, ratio = z / old;
+        double ratio = z / _zoom;
         // Left and top are in physical pixels. l0 and t0 already add the M margin, so the image's
         // own origin is what scales about the anchor.
         double left = a.X - (a.X - l0) * ratio, top = a.Y - (a.Y - t0) * ratio;
