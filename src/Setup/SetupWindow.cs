@@ -51,13 +51,13 @@ internal sealed class SetupWindow : SetupShell
         // On a fresh install both boxes start checked. For update or reinstall they mirror the
         // current state, so an update does not quietly add a shortcut or autostart the user had
         // removed.
-        bool delShortcut = true, delStart = true;
+        bool desktopOn = true, autoStartOn = true;
         if (_mode != "install")
         {
-            // If probing the shortcut path throws, delShortcut keeps its default of true.
-            try { delShortcut = System.IO.File.Exists(WindowsShell.ShortcutPath(true)); } catch { }
+            // If probing the shortcut path throws, desktopOn keeps its default of true.
+            try { desktopOn = System.IO.File.Exists(WindowsShell.ShortcutPath(true)); } catch { }
             // With no loaded settings, autostart falls back to checked.
-            delStart = App.Settings?.AutoStart ?? true;
+            autoStartOn = App.Settings?.AutoStart ?? true;
         }
 
         // ——— 两栏布局 ———
@@ -123,8 +123,8 @@ internal sealed class SetupWindow : SetupShell
         ledeTb.LineHeight = 21;
         welcomeTop.Add(ledeTb);
 
-        _cbDesk  = Check(OldSnap.Core.Lang.T("在桌面放一个快捷方式", "Add a desktop shortcut"), delShortcut);
-        _cbAuto  = Check(OldSnap.Core.Lang.T("开机后在托盘待命", "Start with Windows, wait in the tray"), delStart);
+        _cbDesk  = Check(OldSnap.Core.Lang.T("在桌面放一个快捷方式", "Add a desktop shortcut"), desktopOn);
+        _cbAuto  = Check(OldSnap.Core.Lang.T("开机后在托盘待命", "Start with Windows, wait in the tray"), autoStartOn);
         _cbLaunch = Check(OldSnap.Core.Lang.T("装好后马上打开", "Open OldSnap when done"), true);
 
         var card = new StackPanel();
