@@ -94,25 +94,25 @@ internal sealed class SetupWindow : SetupShell
         var welcomeTop = new System.Collections.Generic.List<UIElement>();
         if (_mode != "install")
         {
-            var verBadge = new TextBlock { FontFamily = SetupUi.Mono, FontSize = 11.5 };
+            var versionText = new TextBlock { FontFamily = SetupUi.Mono, FontSize = 11.5 };
             if (_mode == "update")
             {
-                verBadge.Inlines.Add(SetupUi.RunOf(OldSnap.Core.Lang.T("已安装 ", "Installed "), "W.Mut", false));
-                verBadge.Inlines.Add(SetupUi.RunOf(cur, "W.Mut", true));
-                verBadge.Inlines.Add(SetupUi.RunOf("  →  ", "W.Faint", true));
-                verBadge.Inlines.Add(SetupUi.RunOf(newV, "W.AccentText", true));
+                versionText.Inlines.Add(SetupUi.RunOf(OldSnap.Core.Lang.T("已安装 ", "Installed "), "W.Mut", false));
+                versionText.Inlines.Add(SetupUi.RunOf(cur, "W.Mut", true));
+                versionText.Inlines.Add(SetupUi.RunOf("  →  ", "W.Faint", true));
+                versionText.Inlines.Add(SetupUi.RunOf(newV, "W.AccentText", true));
             }
             else
             {
-                verBadge.Inlines.Add(SetupUi.RunOf(OldSnap.Core.Lang.T("已安装 ", "Installed "), "W.Mut", false));
-                verBadge.Inlines.Add(SetupUi.RunOf(newV, "W.AccentText", true));
-                verBadge.Inlines.Add(SetupUi.RunOf(OldSnap.Core.Lang.T("，和这个版本一样", ", same as this one"), "W.Mut", false));
+                versionText.Inlines.Add(SetupUi.RunOf(OldSnap.Core.Lang.T("已安装 ", "Installed "), "W.Mut", false));
+                versionText.Inlines.Add(SetupUi.RunOf(newV, "W.AccentText", true));
+                versionText.Inlines.Add(SetupUi.RunOf(OldSnap.Core.Lang.T("，和这个版本一样", ", same as this one"), "W.Mut", false));
             }
             var versionBadge = new Border
             {
                 CornerRadius = new CornerRadius(11), Padding = new Thickness(10, 4, 10, 4),
                 HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 0, 0, 14),
-                Child = verBadge,
+                Child = versionText,
             };
             versionBadge.SetResourceReference(Border.BackgroundProperty, "W.Pill");
             welcomeTop.Add(versionBadge);
