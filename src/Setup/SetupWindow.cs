@@ -222,17 +222,17 @@ internal sealed class SetupWindow : SetupShell
 
         // ─── ④ 出错 ───
         _errBadge = new ErrorBadge(52) { Margin = new Thickness(0, 6, 0, 22) };
-        var err1 = SetupUi.Txt(OldSnap.Core.Lang.T("没装上", "Couldn't install"), 24, "W.Fg", FontWeights.SemiBold, segoe: false);
+        var errTitle = SetupUi.Txt(OldSnap.Core.Lang.T("没装上", "Couldn't install"), 24, "W.Fg", FontWeights.SemiBold, segoe: false);
         _errText = SetupUi.Txt("", 13, "W.Danger", FontWeights.Normal, segoe: true);
         _errText.Margin = new Thickness(0, 10, 0, 0);
         _errText.LineHeight = 20;
         var tip = SetupUi.Txt(OldSnap.Core.Lang.T("详细记录在 setup.log，发给我们能更快查到原因。", "Details are in setup.log. Send it to us and we'll find the cause faster."), 12, "W.Mut", FontWeights.Normal, segoe: true);
         tip.Margin = new Thickness(0, 12, 0, 0);
 
-        var skip2 = SetupUi.Btn(OldSnap.Core.Lang.T("不安装，直接用", "Just run it without installing"), "W.Icon", 12.5);
-        skip2.HorizontalAlignment = HorizontalAlignment.Left;
-        skip2.VerticalAlignment = VerticalAlignment.Center;
-        skip2.Click += (_, _) => ChoosePortable();
+        var errSkipBtn = SetupUi.Btn(OldSnap.Core.Lang.T("不安装，直接用", "Just run it without installing"), "W.Icon", 12.5);
+        errSkipBtn.HorizontalAlignment = HorizontalAlignment.Left;
+        errSkipBtn.VerticalAlignment = VerticalAlignment.Center;
+        errSkipBtn.Click += (_, _) => ChoosePortable();
 
         var logBtn = SetupUi.Btn(OldSnap.Core.Lang.T("打开日志文件夹", "Open log folder"), "W.Ghost", 13, new Thickness(14, 10, 14, 10));
         logBtn.Margin = new Thickness(0, 0, 10, 0);
@@ -254,11 +254,11 @@ internal sealed class SetupWindow : SetupShell
         errBottom.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         Grid.SetColumn(logBtn, 1);
         Grid.SetColumn(_retryBtn, 2);
-        errBottom.Children.Add(skip2);
+        errBottom.Children.Add(errSkipBtn);
         errBottom.Children.Add(logBtn);
         errBottom.Children.Add(_retryBtn);
 
-        _error = Step(new UIElement[] { _errBadge, err1, _errText, tip }, errBottom, center: false);
+        _error = Step(new UIElement[] { _errBadge, errTitle, _errText, tip }, errBottom, center: false);
 
         // —— 默认隐藏、叠在同一个区域上 ——
         foreach (var s in new Grid[] { _welcome, _installing, _done, _error })
