@@ -56,17 +56,15 @@ internal sealed class UninstallWindow : SetupShell
         _close.Click += (s, e) => { if (!Busy) CloseAnimated(); };
         right.Children.Add(_close);
 
-        var countTrack = new Border { Height = 2, VerticalAlignment = VerticalAlignment.Bottom, Opacity = 0 };
-        countTrack.SetResourceReference(Border.BackgroundProperty, "W.Line");
-        var countFill = new Border { RenderTransformOrigin = new Point(0, 0.5), RenderTransform = _countScale };
-        _countFill = countFill;
-        countFill.SetResourceReference(Border.BackgroundProperty, "AccentBrush");
-        countTrack.Child = countFill;
-        right.Children.Add(countTrack);
+        _countTrack = new Border { Height = 2, VerticalAlignment = VerticalAlignment.Bottom, Opacity = 0 };
+        _countTrack.SetResourceReference(Border.BackgroundProperty, "W.Line");
+        _countFill = new Border { RenderTransformOrigin = new Point(0, 0.5), RenderTransform = _countScale };
+        _countFill.SetResourceReference(Border.BackgroundProperty, "AccentBrush");
+        _countTrack.Child = _countFill;
+        right.Children.Add(_countTrack);
 
         // Confirm
-        var title = SetupUi.Txt(Lang.T("卸载 OldSnap？", "Uninstall OldSnap?"), 22, "W.Fg", FontWeights.SemiBold);
-        _title = title;
+        _title = SetupUi.Txt(Lang.T("卸载 OldSnap？", "Uninstall OldSnap?"), 22, "W.Fg", FontWeights.SemiBold);
         var body1 = new TextBlock { FontSize = 13, TextWrapping = TextWrapping.Wrap, LineHeight = 20,
             Margin = new Thickness(0, 10, 0, 0) };
         body1.SetResourceReference(TextBlock.ForegroundProperty, "W.Mut");
@@ -76,25 +74,22 @@ internal sealed class UninstallWindow : SetupShell
         body1.Inlines.Add(folder);
         body1.Inlines.Add(SetupUi.RunOf(OldSnap.Core.Lang.T("。", "."), "W.Mut"));
 
-        var cbData = new CheckBox { Style = SetupUi.St("W.Check"),
+        _cbData = new CheckBox { Style = SetupUi.St("W.Check"),
             Content = OldSnap.Core.Lang.T("同时删除设置和登录信息", "Also delete settings and sign-in"),
             IsChecked = false, Margin = new Thickness(0, 22, 0, 0) };
-        _cbData = cbData;
 
-        var dataHint = SetupUi.Txt(OldSnap.Core.Lang.T(
+        _dataHint = SetupUi.Txt(OldSnap.Core.Lang.T(
             "会先退出登录，这台电脑占的设备名额会空出来。",
             "We'll sign you out first, so this PC's device slot is freed."),
             11.5, "W.Faint", FontWeights.Normal, wrap: true);
-        dataHint.Margin = new Thickness(28, 6, 0, 0);
-        dataHint.Opacity = .6;
-        _dataHint = dataHint;
-        cbData.Checked += (_, _) => Anim.To(_dataHint, UIElement.OpacityProperty, 1, 220);
-        cbData.Unchecked += (_, _) => Anim.To(_dataHint, UIElement.OpacityProperty, .6, 220);
+        _dataHint.Margin = new Thickness(28, 6, 0, 0);
+        _dataHint.Opacity = .6;
+        _cbData.Checked += (_, _) => Anim.To(_dataHint, UIElement.OpacityProperty, 1, 220);
+        _cbData.Unchecked += (_, _) => Anim.To(_dataHint, UIElement.OpacityProperty, .6, 220);
 
-        var cancel1 = SetupUi.Btn(OldSnap.Core.Lang.T("取消", "Cancel"), "W.Accent", 13.5, new Thickness(24, 10, 24, 10));
-        cancel1.MinWidth = 104;
-        cancel1.Click += (_, _) => CloseAnimated();
-        _cancelBtn = cancel1;
+        _cancelBtn = SetupUi.Btn(OldSnap.Core.Lang.T("取消", "Cancel"), "W.Accent", 13.5, new Thickness(24, 10, 24, 10));
+        _cancelBtn.MinWidth = 104;
+        _cancelBtn.Click += (_, _) => CloseAnimated();
 
         var bar = new StackPanel { Orientation = Orientation.Horizontal,
             HorizontalAlignment = System.Windows.HorizontalAlignment.Right, Margin = new Thickness(0, 16, 0, 0) };
@@ -103,10 +98,10 @@ internal sealed class UninstallWindow : SetupShell
         remove.Margin = new Thickness(0, 0, 10, 0);
         remove.Click += (_, _) => RunUninstall();
         bar.Children.Add(remove);
-        bar.Children.Add(cancel1);
+        bar.Children.Add(_cancelBtn);
 
-        var hintBox = new Border { Child = dataHint };
-        _confirm = Step([title, body1, cbData, hintBox], bar, false);
+        var hintBox = new Border { Child = _dataHint };
+        _confirm = Step([_title, body1, _cbData, hintBox], bar, false);
 
         // Working — centered progress bar
         var workTitle = SetupUi.Txt(OldSnap.Core.Lang.T("正在卸载…", "Uninstalling…"), 22, "W.Fg", FontWeights.SemiBold);
@@ -126,13 +121,12 @@ internal sealed class UninstallWindow : SetupShell
                 12.5, "W.AccentText", FontWeights.Normal),
         };
         feedback.Click += (_, _) => Cloud.OpenUrl("https://screen-capture.example/feedback?from=uninstall");
-        var done = SetupUi.Btn(Lang.T("完成", "Done"), "W.Ghost", 13, new Thickness(22, 10, 22, 10));
-        done.MinWidth = 96;
-        done.HorizontalAlignment = System.Windows.HorizontalAlignment.Right;
-        done.Margin = new Thickness(0, 16, 0, 0);
-        done.Click += (_, _) => CloseAnimated();
-        _doneBtn = done;
-        _bye = Step([bye, thanks, feedback], done, true);
+        _doneBtn = SetupUi.Btn(Lang.T("完成", "Done"), "W.Ghost", 13, new Thickness(22, 10, 22, 10));
+        _doneBtn.MinWidth = 96;
+        _doneBtn.HorizontalAlignment = System.Windows.HorizontalAlignment.Right;
+        _doneBtn.Margin = new Thickness(0, 16, 0, 0);
+        _doneBtn.Click += (_, _) => CloseAnimated();
+        _bye = Step([bye, thanks, feedback], _doneBtn, true);
 
         // All three steps start collapsed and transparent; Go fades between them.
         foreach (var g in new[] { _confirm, _working, _bye })
@@ -144,7 +138,6 @@ internal sealed class UninstallWindow : SetupShell
 
         // Cancel takes focus first, so Enter on open cancels instead of uninstalling.
         Loaded += (_, _) => { Go(_confirm, _cancelBtn); _cancelBtn.Focus(); };
-        _countTrack = countTrack;
     }
 
     /// <summary>
