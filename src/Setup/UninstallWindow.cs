@@ -65,14 +65,14 @@ internal sealed class UninstallWindow : SetupShell
 
         // Confirm
         _title = SetupUi.Txt(Lang.T("卸载 OldSnap？", "Uninstall OldSnap?"), 22, "W.Fg", FontWeights.SemiBold);
-        var body1 = new TextBlock { FontSize = 13, TextWrapping = TextWrapping.Wrap, LineHeight = 20,
+        var bodyText = new TextBlock { FontSize = 13, TextWrapping = TextWrapping.Wrap, LineHeight = 20,
             Margin = new Thickness(0, 10, 0, 0) };
-        body1.SetResourceReference(TextBlock.ForegroundProperty, "W.Mut");
-        body1.Inlines.Add(SetupUi.RunOf(OldSnap.Core.Lang.T("截图文件不会删，保存在 ", "Your screenshots won't be deleted. They're in "), "W.Mut"));
+        bodyText.SetResourceReference(TextBlock.ForegroundProperty, "W.Mut");
+        bodyText.Inlines.Add(SetupUi.RunOf(OldSnap.Core.Lang.T("截图文件不会删，保存在 ", "Your screenshots won't be deleted. They're in "), "W.Mut"));
         var folder = SetupUi.RunOf(App.Settings?.SaveFolder ?? "", "W.Fg", true);
         folder.FontSize = 12;
-        body1.Inlines.Add(folder);
-        body1.Inlines.Add(SetupUi.RunOf(OldSnap.Core.Lang.T("。", "."), "W.Mut"));
+        bodyText.Inlines.Add(folder);
+        bodyText.Inlines.Add(SetupUi.RunOf(OldSnap.Core.Lang.T("。", "."), "W.Mut"));
 
         _cbData = new CheckBox { Style = SetupUi.St("W.Check"),
             Content = OldSnap.Core.Lang.T("同时删除设置和登录信息", "Also delete settings and sign-in"),
@@ -101,7 +101,7 @@ internal sealed class UninstallWindow : SetupShell
         bar.Children.Add(_cancelBtn);
 
         var hintBox = new Border { Child = _dataHint };
-        _confirm = Step([_title, body1, _cbData, hintBox], bar, false);
+        _confirm = Step([_title, bodyText, _cbData, hintBox], bar, false);
 
         // Working — centered progress bar
         var workTitle = SetupUi.Txt(OldSnap.Core.Lang.T("正在卸载…", "Uninstalling…"), 22, "W.Fg", FontWeights.SemiBold);
