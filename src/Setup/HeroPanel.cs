@@ -75,8 +75,8 @@ internal sealed class HeroPanel : Grid
         var field = new Rectangle { Width = width, Height = height, Fill = ground, OpacityMask = fade, Opacity = 0.7, CacheMode = new BitmapCache() };
         _canvas.Children.Add(field);
 
-        var aura = _orb2Brush = new RadialGradientBrush();
-        _orb2 = Orb(_logo * 1.9, aura);
+        _orb2Brush = new RadialGradientBrush();
+        _orb2 = Orb(_logo * 1.9, _orb2Brush);
         _orb2.RenderTransform = _orb2Move;
         _canvas.Children.Add(_orb2);
 
