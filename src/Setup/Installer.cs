@@ -439,8 +439,8 @@ public static class Installer
             }
             if (removeUserData)
             {
-                string logs = Esc(AppSettings.Dir);
-                sb.Append($"rmdir /s /q \"{logs}\" >nul 2>&1\r\n");
+                string dataDir = Esc(AppSettings.Dir);
+                sb.Append($"rmdir /s /q \"{dataDir}\" >nul 2>&1\r\n");
             }
             // %~f0 is the script's own full path, so the file deletes itself last.
             sb.Append("del \"%~f0\"\r\n");
