@@ -37,14 +37,4 @@ internal static class SetupNative
         void Resolve(nint hwnd, uint flags);
         void SetPath([MarshalAs(UnmanagedType.LPWStr)] string path);
     }
-
-    /// <summary>IPersistFile（先是 IPersist 的 GetClassID），用来把快捷方式存成 .lnk。</summary>
-    [ComImport, Guid("0000010b-0000-0000-C000-000000000046"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-    public interface IPersistFileW
-    {
-        void GetClassID(out Guid classId);
-        [PreserveSig] int IsDirty();
-        void Load([MarshalAs(UnmanagedType.LPWStr)] string file, uint mode);
-        void Save([MarshalAs(UnmanagedType.LPWStr)] string file, [MarshalAs(UnmanagedType.Bool)] bool remember);
-    }
 }

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Runtime.InteropServices;
+using System.Runtime.InteropServices.ComTypes;
 using System.Threading;
 
 namespace OldSnap.Setup;
@@ -34,7 +35,7 @@ public static class WindowsShell
                 sl.SetWorkingDirectory(workDir ?? "");
                 sl.SetIconLocation(target, 0);
                 sl.SetDescription(description ?? "");
-                var pf = (SetupNative.IPersistFileW)link;
+                var pf = (IPersistFile)link;
                 // true makes the saved file the link's current file.
                 pf.Save(lnkPath, true);
             }
