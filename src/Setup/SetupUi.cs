@@ -10,7 +10,7 @@ using OldSnap.Core;
 namespace OldSnap.Setup
 {
     /// <summary>
-    /// 引导层的共享构件 —— 入场/转场动画走设设的统一动画层（时长·曲线要统一，
+    /// 引导层的共享构件 —— 入场/转场动画走统一的动画层（时长·曲线要统一，
     /// 不能每页各写各的 TranslateTransform），颜色一律动态资源。
     /// </summary>
     internal static class SetupUi
