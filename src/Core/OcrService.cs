@@ -369,19 +369,19 @@ public static class OcrService
             // character, whose box is a share of the word box (CJK weight 1, others 0.55).
             var els = new List<string>();
             var boxes = new List<Rect>();
-            var lAccum = Rect.Empty;
+            var prevWord = Rect.Empty;
             foreach (var w in l.Words)
             {
-                var bTr = w.BoundingRect;
+                var engineBox = w.BoundingRect;
                 // Dividing by scale maps engine coordinates back to source pixels; scale already
                 // includes any shrink applied for MaxImageDimension.
-                var wb = new Rect(bTr.X / scale, bTr.Y / scale, bTr.Width / scale, bTr.Height / scale);
+                var wb = new Rect(engineBox.X / scale, engineBox.Y / scale, engineBox.Width / scale, engineBox.Height / scale);
                 if (els.Count > 0)
                 {
                     els.Add(" ");
                     // The synthesized blank spans the gap from the previous word's right edge to
                     // this word's left edge, clamped to zero width when the words overlap.
-                    boxes.Add(new Rect(lAccum.Right, Math.Min(lAccum.Top, wb.Top), Math.Max(0, wb.Left - lAccum.Right), Math.Max(lAccum.Height, wb.Height)));
+                    boxes.Add(new Rect(prevWord.Right, Math.Min(prevWord.Top, wb.Top), Math.Max(0, wb.Left - prevWord.Right), Math.Max(prevWord.Height, wb.Height)));
                 }
                 var wEls = new List<string>();
                 var wText = w.Text ?? "";
@@ -404,7 +404,7 @@ public static class OcrService
                     boxes.Add(new Rect(gx, wb.Y, bw, wb.Height));
                     gx += bw;
                 }
-                lAccum = wb;
+                prevWord = wb;
             }
             var r = Build(els, boxes, 1.0);
             if (r != null) list.Add(r);
