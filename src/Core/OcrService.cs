@@ -329,7 +329,7 @@ public static class OcrService
         // Captures whose longest side is under 1600 px are upscaled 2x before Windows OCR; small
         // UI text tends to read poorly otherwise.
         double scale = Math.Max(src.PixelWidth, src.PixelHeight) < 1600 ? 2 : 1;
-        var work = (BitmapSource)src;
+        var work = src;
         if (scale > 1)
         {
             var up = new TransformedBitmap(src, new ScaleTransform(scale, scale));
