@@ -8,7 +8,7 @@ namespace OldSnap.Core;
 public static class Output
 {
     // 像素数不超过此值时，补附件那一步在剪贴板里额外放 PNG 字节；更大的图只放图片 + 临时文件。
-    private const long PngBytesLimit = 16_000_000L;
+    private const long PngPixelLimit = 16_000_000L;
 
     // 文本复制直接走 Win32 剪贴板 API 写 CF_UNICODETEXT，失败再退回 WPF 的 Clipboard。
     private const uint CF_UNICODETEXT = 13, GMEM_MOVEABLE = 0x0002;
@@ -224,7 +224,7 @@ public static class Output
         long t0 = System.Diagnostics.Stopwatch.GetTimestamp();
         // Counts pixels, not encoded bytes: a 4000x4000 image (16,000,000 pixels) still gets the
         // "PNG" format, while 4001x4000 gets only the image and the file.
-        bool small = (long)original.PixelWidth * original.PixelHeight <= PngBytesLimit;
+        bool small = (long)original.PixelWidth * original.PixelHeight <= PngPixelLimit;
         byte[]? png = null;
         string? file = null;
         try
