@@ -51,13 +51,13 @@ public static class QrReader
             var pix = new byte[w * h * 4];
             // Stride is w * 4 because each row is packed at 4 bytes per pixel.
             bmp.CopyPixels(pix, w * 4, 0);
-            var src2 = new ZXing.RGBLuminanceSource(pix, w, h,
+            var luminance = new ZXing.RGBLuminanceSource(pix, w, h,
                 bmp.Format == System.Windows.Media.PixelFormats.Bgr32
                     ? ZXing.RGBLuminanceSource.BitmapFormat.BGR32
                     : ZXing.RGBLuminanceSource.BitmapFormat.BGRA32);
             // The shared reader is locked around Decode, so calls from several threads run one
             // after another.
-            lock (Lock) return Reader.Decode(src2)?.Text;
+            lock (Lock) return Reader.Decode(luminance)?.Text;
         }
         catch { return null; }
     }
