@@ -45,18 +45,18 @@ public static class Redactor
         var hits = new List<RedactHit>();
         try
         {
-            int left = img?.PixelWidth ?? 0, top = img?.PixelHeight ?? 0;
+            int imgW = img?.PixelWidth ?? 0, imgH = img?.PixelHeight ?? 0;
             if (lines != null)
                 foreach (var l in lines)
                 {
                     if (l is null || string.IsNullOrEmpty(l.Text)) continue;
-                    try { hits.AddRange(TextHits(l, left, top)); }
+                    try { hits.AddRange(TextHits(l, imgW, imgH)); }
                     catch (Exception ex) { OcrLog.Write("Redactor text", ex); }
                 }
             // Anything smaller than 16 px on a side is too small for face or QR detection, so only
-            // the text hits are returned. When img is null, left and top are 0 and the same return
+            // the text hits are returned. When img is null, imgW and imgH are 0 and the same return
             // applies.
-            if (img is null || left < 16 || top < 16 || ct.IsCancellationRequested) return hits;
+            if (img is null || imgW < 16 || imgH < 16 || ct.IsCancellationRequested) return hits;
 
             BgraImage px;
             try { px = OcrService.ToBgra(img); } catch (Exception ex) { OcrLog.Write("Redactor pixels", ex); return hits; }
