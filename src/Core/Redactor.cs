@@ -266,7 +266,7 @@ public static class Redactor
     // ==================== ② 人脸 ====================
     // detector 是昂贵 COM 实例：只建一次缓存复用。
 
-    // 缓存实例 + 构造在 _gate 锁内完成(并发第二次快框选只等构造,避免双 detector 实例/无谓等待)。
+    // 缓存实例 + 构造在 FaceGate 锁内完成(并发第二次快框选只等构造,避免双 detector 实例/无谓等待)。
     static readonly object FaceGate = new();
     static Task<FaceDetector?>? _faceDet;
 
