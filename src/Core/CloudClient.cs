@@ -5,7 +5,7 @@ using System.Text.Json;
 
 namespace OldSnap.Core;
 
-/// <summary>Error tipado del backend cloud.</summary>
+/// <summary>A typed error from the cloud backend.</summary>
 public sealed class CloudException : Exception
 {
     public string Code { get; }
@@ -17,7 +17,7 @@ public sealed class CloudException : Exception
         : base(message) { Code = code; Data = data; }
 }
 
-/// <summary>Cuota del cupo mensual de IA.</summary>
+/// <summary>The monthly AI quota.</summary>
 public sealed class Quota
 {
     /// <summary>
@@ -29,7 +29,7 @@ public sealed class Quota
     public DateTime PeriodEnd;
 }
 
-/// <summary>Estado de la cuenta tras login/registro.</summary>
+/// <summary>The account state after sign-in or sign-up.</summary>
 public sealed class Account
 {
     public string Email = "";

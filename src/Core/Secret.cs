@@ -5,8 +5,8 @@ using System.Text;
 namespace OldSnap.Core;
 
 /// <summary>
-/// Cifrado ligado al usuario de Windows (DPAPI), para guardar un secreto
-/// en el disco sin que sea texto plano.
+/// Encryption tied to the Windows user (DPAPI), to keep a secret on
+/// disk without it being plain text.
 /// </summary>
 public static class Secret
 {
