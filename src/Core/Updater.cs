@@ -148,10 +148,9 @@ public static class Updater
         _busy = true;
         try
         {
-            UpdateInfo? remote;
+            UpdateInfo? info;
             using (var cts = new CancellationTokenSource(TimeSpan.FromSeconds(20)))
-                remote = await FetchAsync(cts.Token);
-            var info = remote;
+                info = await FetchAsync(cts.Token);
             Latest = info;
             RaiseChanged();
             if (info == null) return Lang.T("已经是最新版本 ", "You're on the latest version ") + Cloud.Version;
