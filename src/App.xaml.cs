@@ -281,17 +281,17 @@ public partial class App : Application
         // While suspended for hotkey editing, report success and touch nothing; ResumeHotkeys
         // clears the flag and registers again.
         if (_hotkeysSuspended) return true;
-        var p = _hotkeys;
+        var hotkeys = _hotkeys;
         // Ids 1–4 are capture, pin, record and OCR; a disabled feature goes through Off, which
         // unregisters it and counts as success, so it never shows as taken.
         var bindings = new[]
         {
-            (p.Register(1, Settings.CaptureHotkey, () => StartCapture()), Settings.CaptureHotkey),
-            Features.On("pin") ? (p.Register(2, Settings.PinHotkey, PinFromClipboard), Settings.PinHotkey) : Off(2, Settings.PinHotkey),
+            (hotkeys.Register(1, Settings.CaptureHotkey, () => StartCapture()), Settings.CaptureHotkey),
+            Features.On("pin") ? (hotkeys.Register(2, Settings.PinHotkey, PinFromClipboard), Settings.PinHotkey) : Off(2, Settings.PinHotkey),
             Features.On("record") || Recorder.IsRecording
-                ? (p.Register(3, Settings.RecordHotkey, ToggleRecord), Settings.RecordHotkey)
+                ? (hotkeys.Register(3, Settings.RecordHotkey, ToggleRecord), Settings.RecordHotkey)
                 : Off(3, Settings.RecordHotkey),
-            Features.On("ocr") ? (p.Register(4, Settings.OcrHotkey, () => StartCapture("ocr")), Settings.OcrHotkey) : Off(4, Settings.OcrHotkey),
+            Features.On("ocr") ? (hotkeys.Register(4, Settings.OcrHotkey, () => StartCapture("ocr")), Settings.OcrHotkey) : Off(4, Settings.OcrHotkey),
         };
         // 占用是等注册完才知道的事，所以这里只管收集，弹窗放到最后按条数说一句
         var failed = bindings.Where(r => !r.Item1).Select(r => r.Item2.ToString()).ToList();
