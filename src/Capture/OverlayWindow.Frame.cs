@@ -42,9 +42,9 @@ namespace OldSnap.Capture
             foreach (FrameworkElement item in TbRow.Children.OfType<FrameworkElement>())
             {
                 item.RenderTransform = new TranslateTransform();
-                if (item is ToggleButton value && item.Tag is string key)
+                if (item is ToggleButton toggle && item.Tag is string key)
                 {
-                    _toolButtons[key] = value;
+                    _toolButtons[key] = toggle;
                 }
             }
             TbBox.RenderTransformOrigin = new Point(1.0, 0.0);
@@ -97,9 +97,9 @@ namespace OldSnap.Capture
                 Kick();
             };
             FrameworkElement[] panels = new FrameworkElement[] { TbBox, SubBox, OcrBox };
-            foreach (FrameworkElement obj in panels)
+            foreach (FrameworkElement panel in panels)
             {
-                obj.MouseLeftButtonDown += delegate(object _, MouseButtonEventArgs e)
+                panel.MouseLeftButtonDown += delegate(object _, MouseButtonEventArgs e)
                 {
                     // Clicks on the panels are marked handled so they do not reach Root and start
                     // a selection.
@@ -308,10 +308,10 @@ namespace OldSnap.Capture
             // The deadline is scaled by the global animation speed and padded by 32 ms (about two
             // frames), so an animation of 200 ms at scale 1 keeps frames running until now+232 ms.
             // A shorter request never pulls an existing deadline earlier.
-            long val = Environment.TickCount64 + (long)Math.Ceiling(ms * Anim.Scale) + 32;
-            if (val > _aliveUntil)
+            long until = Environment.TickCount64 + (long)Math.Ceiling(ms * Anim.Scale) + 32;
+            if (until > _aliveUntil)
             {
-                _aliveUntil = val;
+                _aliveUntil = until;
             }
             Kick();
         }
@@ -342,19 +342,19 @@ namespace OldSnap.Capture
             }
             // The first frame after hooking has no previous time, so it assumes one 60 Hz frame
             // (about 16.7 ms) rather than a huge gap since the last session.
-            double num = ((_lastFrame == TimeSpan.Zero) ? 0.016666666666666666 : (renderingTime - _lastFrame).TotalSeconds);
+            double dt = ((_lastFrame == TimeSpan.Zero) ? 0.016666666666666666 : (renderingTime - _lastFrame).TotalSeconds);
             _lastFrame = renderingTime;
-            if (num <= 0.0)
+            if (dt <= 0.0)
             {
                 return;
             }
             // The step is capped at 50 ms so a stall (for example 400 ms) moves the approach
             // animations as if only 50 ms passed, instead of jumping straight to the target.
-            num = Math.Min(num, 0.05);
+            dt = Math.Min(dt, 0.05);
             switch (_mode)
             {
                 case Mode.Snap:
-                    _disp = (_target.IsEmpty ? Rect.Empty : Anim.Approach(_disp, _target, num, 0.02));
+                    _disp = (_target.IsEmpty ? Rect.Empty : Anim.Approach(_disp, _target, dt, 0.02));
                     break;
                 case Mode.Selecting:
                 case Mode.Edit:
@@ -367,7 +367,7 @@ namespace OldSnap.Capture
             RenderSelection(_disp);
             if (_tbShown)
             {
-                _tbCur = new Point(Anim.Approach(_tbCur.X, _tbTarget.X, num, 0.03), Anim.Approach(_tbCur.Y, _tbTarget.Y, num, 0.03));
+                _tbCur = new Point(Anim.Approach(_tbCur.X, _tbTarget.X, dt, 0.03), Anim.Approach(_tbCur.Y, _tbTarget.Y, dt, 0.03));
                 PositionPanels();
             }
             else
@@ -443,13 +443,13 @@ namespace OldSnap.Capture
                 Handles.Visibility = Visibility.Hidden;
             }
             // The size readout is in physical pixels; a 400-DIP width at scale 1.5 shows 600.
-            int num = (int)Math.Round(r.Width * _s);
-            int num2 = (int)Math.Round(r.Height * _s);
-            if (num != _szW || num2 != _szH)
+            int pw = (int)Math.Round(r.Width * _s);
+            int ph = (int)Math.Round(r.Height * _s);
+            if (pw != _szW || ph != _szH)
             {
-                _szW = num;
-                _szH = num2;
-                SizeText.Text = $"{num} × {num2}";
+                _szW = pw;
+                _szH = ph;
+                SizeText.Text = $"{pw} × {ph}";
                 _sizeTagDirty = true;
             }
             SizeTag.Visibility = Visibility.Visible;
@@ -463,12 +463,12 @@ namespace OldSnap.Capture
             double height = _sizeTagSize.Height;
             // The tag follows the selection's left edge but is clamped to stay at least 4 from the
             // left and 6 from the right screen edge.
-            double val = Math.Max(4.0, Math.Min(r.X, _W - width - 6.0));
+            double x = Math.Max(4.0, Math.Min(r.X, _W - width - 6.0));
             // The tag sits above the selection when there is room for it plus an 8 margin,
             // otherwise just inside the top edge.
-            double num3 = ((r.Y > height + 8.0) ? (r.Y - height - 6.0) : (r.Y + 6.0));
-            Canvas.SetLeft(SizeTag, val);
-            Canvas.SetTop(SizeTag, num3);
+            double y = ((r.Y > height + 8.0) ? (r.Y - height - 6.0) : (r.Y + 6.0));
+            Canvas.SetLeft(SizeTag, x);
+            Canvas.SetTop(SizeTag, y);
         }
 
         private void PlaceDim(Rect r)
@@ -486,14 +486,14 @@ namespace OldSnap.Capture
             // Edges are rounded to whole physical pixels and clamped to the screen, with right not
             // below left and bottom not below top, so the four dim strips never overlap or leave a
             // gap.
-            double num = Math.Max(0.0, Math.Min(w, SnapPx(r.Left)));
-            double num2 = Math.Max(0.0, Math.Min(h, SnapPx(r.Top)));
-            double num3 = Math.Max(num, Math.Min(w, SnapPx(r.Right)));
-            double num4 = Math.Max(num2, Math.Min(h, SnapPx(r.Bottom)));
-            Place(DimT, new Rect(0.0, 0.0, w, num2));
-            Place(DimB, new Rect(0.0, num4, w, h - num4));
-            Place(DimL, new Rect(0.0, num2, num, num4 - num2));
-            Place(DimR, new Rect(num3, num2, w - num3, num4 - num2));
+            double left = Math.Max(0.0, Math.Min(w, SnapPx(r.Left)));
+            double top = Math.Max(0.0, Math.Min(h, SnapPx(r.Top)));
+            double right = Math.Max(left, Math.Min(w, SnapPx(r.Right)));
+            double bottom = Math.Max(top, Math.Min(h, SnapPx(r.Bottom)));
+            Place(DimT, new Rect(0.0, 0.0, w, top));
+            Place(DimB, new Rect(0.0, bottom, w, h - bottom));
+            Place(DimL, new Rect(0.0, top, left, bottom - top));
+            Place(DimR, new Rect(right, top, w - right, bottom - top));
         }
 
         private double SnapPx(double v)
@@ -637,39 +637,39 @@ namespace OldSnap.Capture
             {
                 return;
             }
-            int num = (int)Math.Floor(_mouse.X * _s);
-            int num2 = (int)Math.Floor(_mouse.Y * _s);
+            int px = (int)Math.Floor(_mouse.X * _s);
+            int py = (int)Math.Floor(_mouse.Y * _s);
             // The magnifier is resampled only when the physical pixel or the colour format
             // changes, not on every sub-pixel move.
-            if (num != _magPx || num2 != _magPy || _rgb != _magRgb)
+            if (px != _magPx || py != _magPy || _rgb != _magRgb)
             {
-                _magPx = num;
-                _magPy = num2;
+                _magPx = px;
+                _magPy = py;
                 _magRgb = _rgb;
-                int num3 = 10;
+                int radius = 10;
                 // The viewbox is the 21×21 physical-pixel block centred on the cursor pixel (10 on
                 // each side).
-                _magBrush.Viewbox = new Rect(num - num3, num2 - num3, num3 * 2 + 1, num3 * 2 + 1);
-                Color c = _session.Frozen.PixelAt(_mon.Bounds.X + num, _mon.Bounds.Y + num2);
+                _magBrush.Viewbox = new Rect(px - radius, py - radius, radius * 2 + 1, radius * 2 + 1);
+                Color c = _session.Frozen.PixelAt(_mon.Bounds.X + px, _mon.Bounds.Y + py);
                 _magSwBrush.Color = c;
                 MagHex.Text = ColorText(c);
-                MagXY.Text = $"{_mon.Bounds.X + num},{_mon.Bounds.Y + num2}";
+                MagXY.Text = $"{_mon.Bounds.X + px},{_mon.Bounds.Y + py}";
             }
             double x = _mouse.X + 22.0;
-            double num4 = _mouse.Y + 22.0;
-            double num5 = (Mag.ActualHeight > 0.0) ? Mag.ActualHeight : 152.0;
+            double y = _mouse.Y + 22.0;
+            double magH = (Mag.ActualHeight > 0.0) ? Mag.ActualHeight : 152.0;
             // The magnifier flips to the left of or above the cursor when it would pass the right
             // or bottom screen edge; its height falls back to 152 before its first layout.
             if (x + 130.0 > _W)
             {
                 x = _mouse.X - 22.0 - 126.0;
             }
-            if (num4 + num5 + 4.0 > _H)
+            if (y + magH + 4.0 > _H)
             {
-                num4 = _mouse.Y - 22.0 - num5;
+                y = _mouse.Y - 22.0 - magH;
             }
             Canvas.SetLeft(Mag, x);
-            Canvas.SetTop(Mag, num4);
+            Canvas.SetTop(Mag, y);
         }
 
         private string ColorText(Color c)
