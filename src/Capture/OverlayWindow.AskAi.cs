@@ -165,7 +165,7 @@ public partial class OverlayWindow : Window
 
         OcrText.Visibility = Visibility.Hidden; FixScroll.Visibility = Visibility.Visible;
         Shimmer.Visibility = Visibility.Visible;
-        var go = new DoubleAnimation(-160, ((FrameworkElement)OcrFrame).ActualWidth + 20, TimeSpan.FromSeconds(1.1))
+        var go = new DoubleAnimation(-160, OcrFrame.ActualWidth + 20, TimeSpan.FromSeconds(1.1))
             { RepeatBehavior = RepeatBehavior.Forever, EasingFunction = new SineEase { EasingMode = EasingMode.EaseInOut } };
         Timeline.SetDesiredFrameRate(go, 30); ShimmerMove.BeginAnimation(TranslateTransform.XProperty, go);
 

@@ -192,8 +192,8 @@ namespace OldSnap.Capture
             // Monitor bounds are physical pixels while WPF sizes are device-independent, so they
             // are divided by the DPI scale; a 2560-pixel-wide monitor at scale 1.25 gives a width
             // of 2048.
-            base.Width = (double)_mon.Bounds.Width / _s;
-            base.Height = (double)_mon.Bounds.Height / _s;
+            base.Width = _mon.Bounds.Width / _s;
+            base.Height = _mon.Bounds.Height / _s;
             Screens.Place(this, _mon.Bounds.X, _mon.Bounds.Y, _mon.Bounds.Width, _mon.Bounds.Height, fill: true);
             Layout();
             Rectangle[] dim = new Rectangle[] { DimT, DimB, DimL, DimR };
@@ -219,7 +219,7 @@ namespace OldSnap.Capture
                 // The cursor starts inside this monitor without a MouseMove yet, so its position
                 // is converted from screen pixels to local DIPs to show the hover target and
                 // magnifier straight away.
-                _mouse = new Point(((double)(int)cur.X - (double)_mon.Bounds.X) / _s, ((double)(int)cur.Y - (double)_mon.Bounds.Y) / _s);
+                _mouse = new Point((cur.X - _mon.Bounds.X) / _s, (cur.Y - _mon.Bounds.Y) / _s);
                 _lastMouse = _mouse;
                 UpdateHover();
                 // The displayed rectangle jumps to the target so the first snap does not animate
@@ -231,8 +231,8 @@ namespace OldSnap.Capture
 
         private void Layout()
         {
-            _W = (double)_mon.Bounds.Width / _s;
-            _H = (double)_mon.Bounds.Height / _s;
+            _W = _mon.Bounds.Width / _s;
+            _H = _mon.Bounds.Height / _s;
             Root.Width = _W;
             Root.Height = _H;
             Chrome.Width = _W;
@@ -511,12 +511,12 @@ namespace OldSnap.Capture
 
         private Point ToPhys(Point p)
         {
-            return new Point((double)_mon.Bounds.X + p.X * _s, (double)_mon.Bounds.Y + p.Y * _s);
+            return new Point(_mon.Bounds.X + p.X * _s, _mon.Bounds.Y + p.Y * _s);
         }
 
         private Rect ToLocal(Rect phys)
         {
-            return new Rect((phys.X - (double)_mon.Bounds.X) / _s, (phys.Y - (double)_mon.Bounds.Y) / _s, phys.Width / _s, phys.Height / _s);
+            return new Rect((phys.X - _mon.Bounds.X) / _s, (phys.Y - _mon.Bounds.Y) / _s, phys.Width / _s, phys.Height / _s);
         }
 
         private Rect MonRectPhys => new Rect(_mon.Bounds.X, _mon.Bounds.Y, _mon.Bounds.Width, _mon.Bounds.Height);

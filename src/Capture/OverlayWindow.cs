@@ -250,7 +250,7 @@ public partial class OverlayWindow
         // Head size grows gently with the stroke; it always fits inside short
         // drags so a quick gesture still produces a complete arrow.
         double hl = Math.Min(len * .45, Math.Max(10, w * 3.2));
-        double hw = Math.Max(9, w * 3 * 1.0);
+        double hw = Math.Max(9, w * 3);
 
         // Head 0 draws a tapered arrow as one filled outline and clears the head path.
         if (m.Head == 0)

@@ -305,7 +305,7 @@ internal sealed class ScrollWorker
 
                     // The expected shift is the learned per-notch distance times the current notch
                     // count; nothing is expected until one step has been appended.
-                    int? expected = typicalDy > 0 ? (int?)(typicalDy * multiplier) : null;
+                    int? expected = typicalDy > 0 ? typicalDy * multiplier : null;
                     int alignedDy;
                     byte[] accepted;
                     var r = _st.Add(img, expected, hasStill ? scratch : null, cursorWasAtEdge, out alignedDy, out accepted);
