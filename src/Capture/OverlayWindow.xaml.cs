@@ -259,7 +259,7 @@ public partial class OverlayWindow : Window
             if (_drag != default)
             {
                 // SM_SWAPBUTTON decides whether the primary button is VK_RBUTTON or VK_LBUTTON.
-                var button = Native.GetSystemMetrics(23) != 0 ? 2 : 1;
+                var button = Native.GetSystemMetrics(Native.SM_SWAPBUTTON) != 0 ? Native.VK_RBUTTON : Native.VK_LBUTTON;
                 if ((Native.GetAsyncKeyState(button) & 0x8000) != 0) { _guardUpTicks = 0; return; }
                 // Two consecutive up-ticks (about 400 ms at the 200 ms interval) are needed so a
                 // release that the normal mouse-up handler is about to process is not recovered

@@ -255,8 +255,8 @@ internal sealed class ScrollHud
         // compute wrong offsets.
         if (w <= 1 || h <= 1) return;
         double s = ScaleNow();
-        int pad = (int)Math.Round(16 * s);      // the margin carrying the card's drop shadow
-        int gap = (int)Math.Round(12 * s);      // visible gap between the frame's outer edge and the card
+        int pad = (int)Math.Round(Pad * s);     // the margin carrying the card's drop shadow
+        int gap = (int)Math.Round(GapDip * s);  // visible gap between the frame's outer edge and the card
         var wa = _mon.Work;
 
         // Beside the selection, top-aligned with it (nudged into the work area). The margin
