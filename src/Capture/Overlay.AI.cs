@@ -302,9 +302,9 @@ public partial class OverlayWindow
         }
         // UnpickAll skipped restyling `except` in the loop. It still resets its look after
         // clearing, so the caller's Toggle re-adds it with a consistent style.
-        bool e = _pickedLines.Contains(except);
+        bool wasPicked = _pickedLines.Contains(except);
         _pickedLines.Clear();
-        if (e && _lineMarks.TryGetValue(except, out var me)) StylePicked(me, false);
+        if (wasPicked && _lineMarks.TryGetValue(except, out var me)) StylePicked(me, false);
     }
 
     /// <summary>浮动复制提示：贴在首个已选行上方（上方放不下就放下方），有选中行即显示；行数或首行不变时不重排。</summary>

@@ -165,9 +165,9 @@ public partial class OverlayWindow : Window
 
         OcrText.Visibility = Visibility.Hidden; FixScroll.Visibility = Visibility.Visible;
         Shimmer.Visibility = Visibility.Visible;
-        var go = new DoubleAnimation(-160, OcrFrame.ActualWidth + 20, TimeSpan.FromSeconds(1.1))
+        var sweep = new DoubleAnimation(-160, OcrFrame.ActualWidth + 20, TimeSpan.FromSeconds(1.1))
             { RepeatBehavior = RepeatBehavior.Forever, EasingFunction = new SineEase { EasingMode = EasingMode.EaseInOut } };
-        Timeline.SetDesiredFrameRate(go, 30); ShimmerMove.BeginAnimation(TranslateTransform.XProperty, go);
+        Timeline.SetDesiredFrameRate(sweep, 30); ShimmerMove.BeginAnimation(TranslateTransform.XProperty, sweep);
 
         var fixedText = new StringBuilder();
         var dim = (System.Windows.Media.Brush)FindResource("TbMut");

@@ -587,10 +587,10 @@ namespace OldSnap.Capture
                     () => { if (m != null) { bool v = !m.Italic; EditSelected(x => x.Italic = v); SyncTextView(m); } else SetStyle(type, "italic", (m?.Italic ?? italic) ? 0 : 1); }));
                 for (int a = 0; a < 3; a++)
                 {
-                    int tb = a;
-                    Opts.Children.Add(OptButton(AlignIcon(tb),
-                        new[] { Lang.T("居左", "Left"), Lang.T("居中", "Center"), Lang.T("居右", "Right") }[tb],
-                        align == tb, () => { if (m != null) { EditSelected(x => x.Align = tb); SyncTextView(m); } else SetStyle(type, "align", tb); }));
+                    int alignment = a;
+                    Opts.Children.Add(OptButton(AlignIcon(alignment),
+                        new[] { Lang.T("居左", "Left"), Lang.T("居中", "Center"), Lang.T("居右", "Right") }[alignment],
+                        align == alignment, () => { if (m != null) { EditSelected(x => x.Align = alignment); SyncTextView(m); } else SetStyle(type, "align", alignment); }));
                 }
                 Opts.Children.Add(OptButton(TextStyleIcon(style),
                     Lang.T("样式：", "Style: ") + TextStyleName(style), style > 0,

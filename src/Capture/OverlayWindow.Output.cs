@@ -154,23 +154,23 @@ public partial class OverlayWindow : Window
     {
         // When the cursor is over an existing mark at rest, the ring is hidden unless the eraser
         // is active, so hovering a mark doesn't look like it will paint.
-        bool andEraser = _drag == Drag.None && _mode == Mode.Edit && HitMark(_mouse) != null;
+        bool overMark = _drag == Drag.None && _mode == Mode.Edit && HitMark(_mouse) != null;
         bool show = _mode == Mode.Edit && _tool != null && _tool != "text" && _mouseInside
             && _sel.Contains(_mouse)
             && (_drag == Drag.None || _drag == Drag.Draw || _drag == Drag.Erase)
-            && (!andEraser || _tool == "eraser")
+            && (!overMark || _tool == "eraser")
             && !TbBox.IsMouseOver && !SubBox.IsMouseOver && !OverPanel();
         FadeOwn(BrushRing, show ? 1 : 0, 90);
         if (_tool == null) return;
 
-        double ms = BrushRingSize();
+        double size = BrushRingSize();
         // The NaN check skips animating before the ring has an explicit width, because WPF cannot
         // animate from an unset (NaN) Width.
-        if (Math.Abs(_brushTarget - ms) > 0.01 && !double.IsNaN(BrushRing.Width))
+        if (Math.Abs(_brushTarget - size) > 0.01 && !double.IsNaN(BrushRing.Width))
         {
-            _brushTarget = ms;
-            Anim.To(BrushRing, WidthProperty, ms, 150, Anim.Spring);
-            Anim.To(BrushRing, HeightProperty, ms, 150, Anim.Spring);
+            _brushTarget = size;
+            Anim.To(BrushRing, WidthProperty, size, 150, Anim.Spring);
+            Anim.To(BrushRing, HeightProperty, size, 150, Anim.Spring);
             KeepAlive(220);
         }
         CornerRadius cr = new(_tool == "mosaic" ? 3 : 999);
@@ -330,7 +330,7 @@ public partial class OverlayWindow : Window
         // Only reachable from edit mode, which also stops a second Finish once the overlay starts
         // leaving.
         if (_mode != Mode.Edit || (kind == "pin" && !Features.On("pin"))) return;
-        long zBake = Stopwatch.GetTimestamp();
+        long t0 = Stopwatch.GetTimestamp();
         // Recorded before Compose, because Compose commits and clears the editing and drawing
         // state.
         bool hadMarks = _marks.Count > 0 || _transLayer != null || _editing != null || _drawing != null;
@@ -338,7 +338,7 @@ public partial class OverlayWindow : Window
         try { bmp = Compose(); }
         catch (System.Exception err) { ToastHost.Show(Lang.T("合成图片失败", "Couldn't build the image"), err.Message); return; }
         Int32Rect px = SelPixels();
-        PerfAsync.Log($"compose {px.Width}x{px.Height} {(hadMarks ? "with marks" : "plain")}: {Core.Gpu.Perf.Ms(zBake):0.0} ms");
+        PerfAsync.Log($"compose {px.Width}x{px.Height} {(hadMarks ? "with marks" : "plain")}: {Core.Gpu.Perf.Ms(t0):0.0} ms");
         // Pixel offsets are turned into virtual-desktop coordinates by adding the monitor's
         // origin, so a pin lands over the captured area.
         int sx = _mon.Bounds.X + px.X, sy = _mon.Bounds.Y + px.Y;
@@ -381,11 +381,11 @@ public partial class OverlayWindow : Window
     }
     static async void SaveAsThenToast(BitmapSource bmp)
     {
-        string p = null, e2 = null;
+        string p = null, err = null;
         // A null path with no error means the dialog was cancelled.
-        try { p = await Output.SaveAsInBackground(bmp); } catch (System.Exception e) { e2 = e.Message; }
+        try { p = await Output.SaveAsInBackground(bmp); } catch (System.Exception e) { err = e.Message; }
         if (p != null) ToastHost.Show(Lang.T("已保存", "Saved"), Path.GetFileName(p), () => Theme.OpenFolder(null, p));
-        else if (e2 != null) ToastHost.Show(Lang.T("保存失败", "Save failed"), e2, null, null, 0, ToastKind.Error);
+        else if (err != null) ToastHost.Show(Lang.T("保存失败", "Save failed"), err, null, null, 0, ToastKind.Error);
         else
         {
             // User cancelled the dialog. The clipboard copy below keeps the shot safe, so this is informational, not an error.

@@ -58,8 +58,8 @@ public static class ScrollCapture
             var c = (Color)Application.Current.FindResource("AccentColor");
             // The value is scaled by the monitor scale, never below 1×; for example, at 1.5 scale
             // it is 234.
-            int thick = (int)Math.Round(156 * Math.Max(1, m.Scale));
-            var worker = new ScrollWorker(r, m.Scale, MaxHeight, c, thick);
+            int thumbWidth = (int)Math.Round(156 * Math.Max(1, m.Scale));
+            var worker = new ScrollWorker(r, m.Scale, MaxHeight, c, thumbWidth);
             _worker = worker;
             _frame = new RecordFrame(r, m.Scale);
             _frame.Show();
