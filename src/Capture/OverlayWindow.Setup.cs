@@ -161,7 +161,7 @@ public partial class OverlayWindow
     {
         _undo.Push(op);
         _redo.Clear();
-        BUndo.IsEnabled = true;
+        UndoBtn.IsEnabled = true;
     }
 
     void PushModify(Mark m, Mark before, string kind)
@@ -205,7 +205,7 @@ public partial class OverlayWindow
         var op = _undo.Pop();
         Apply(op, true);
         _redo.Push(op);
-        BUndo.IsEnabled = _undo.Count > 0;
+        UndoBtn.IsEnabled = _undo.Count > 0;
     }
 
     public void Redo()
@@ -215,7 +215,7 @@ public partial class OverlayWindow
         var op = _redo.Pop();
         Apply(op, false);
         _undo.Push(op);
-        BUndo.IsEnabled = true;
+        UndoBtn.IsEnabled = true;
     }
 
     void Apply(Op op, bool undo)
