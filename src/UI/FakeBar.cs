@@ -61,7 +61,7 @@ internal sealed class FakeBar
         if (!compact)
         {
             Add("I.Undo");
-            ((UIElement)fb.Icons["I.Undo"]).Opacity = 0.32;
+            fb.Icons["I.Undo"].Opacity = 0.32;
             Sep();
         }
         var actions = compact ? MiniActions : FullActions;

@@ -109,7 +109,7 @@ internal static class Ob
             {
                 var translate = new TranslateTransform(0, dy);
                 el.RenderTransform = translate;
-                Anim.To(translate, TranslateTransform.YProperty, 0, 520, Anim.Out, (double?)null, d);
+                Anim.To(translate, TranslateTransform.YProperty, 0, 520, Anim.Out, null, d);
             }
         }
     }
@@ -136,7 +136,7 @@ internal static class Ob
             // With dir 0 the old content only fades in place; otherwise it leaves toward the side
             // opposite the incoming one, e.g. dir 1 and dist 300 sends it to X = -300.
             if (dir != 0) Anim.To(tr, TranslateTransform.XProperty, -dir * dist, 240, Anim.In);
-            Anim.To(el, UIElement.OpacityProperty, 0, 190, Anim.In, (double?)null, 0, () =>
+            Anim.To(el, UIElement.OpacityProperty, 0, 190, Anim.In, null, 0, () =>
             {
                 host.Children.Remove(el);
                 OldGone();
@@ -154,7 +154,7 @@ internal static class Ob
         next.Opacity = 0;
         host.Children.Add(next);
         Anim.To(next, UIElement.OpacityProperty, 1, 320, Anim.Out, 0, 70);
-        Anim.To(ntr, TranslateTransform.XProperty, 0, 560, Anim.Out, (double?)(dir * dist), 50);
+        Anim.To(ntr, TranslateTransform.XProperty, 0, 560, Anim.Out, dir * dist, 50);
     }
 
     // ---- 键盘 ----
