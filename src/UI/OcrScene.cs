@@ -67,8 +67,8 @@ internal sealed class OcrScene : Scene
 		foreach (var m in _marks) Fx.Children.Add(m);
 
 		// 识别光：沿选区自上而下扫过一道强调色渐变
-		var bw = new Canvas { Width = _s.Width, Height = _s.Height, ClipToBounds = true };
-		_beamHost = bw; Place(_beamHost, _s.X, _s.Y);
+		_beamHost = new Canvas { Width = _s.Width, Height = _s.Height, ClipToBounds = true };
+		Place(_beamHost, _s.X, _s.Y);
 		var ac4 = Ob.Accent;
 		var g2 = new LinearGradientBrush { StartPoint = new(0, 0), EndPoint = new(0, 1) };
 		g2.GradientStops.Add(new(ac4.WithAlpha(0), 0));

@@ -418,12 +418,11 @@ public sealed class SettingsWindow : Window
             if (i > 0) stack.Children.Add(new Border { Height = 1, Background = _line, Margin = new Thickness(0, 2, 0, 2) });
             stack.Children.Add(rows[i]);
         }
-        var card = new Border
+        return new Border
         {
             Background = UiTheme.B("W.Card"), BorderBrush = _line, BorderThickness = new Thickness(1),
             CornerRadius = new CornerRadius(12), Child = stack, Padding = new Thickness(16, 6, 16, 6)
         };
-        return card;
     }
 
     /// <summary>开关：点一下就把新状态交给回调。</summary>

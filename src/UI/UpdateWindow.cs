@@ -272,12 +272,11 @@ public sealed class UpdateWindow : Window
         _pVerify = Centered(spinnerHost, Lang.T("正在校验安装包", "Verifying the package"), Lang.T("核对 SHA-256 和数字签名，确认文件完整、没被改过", "Checking SHA-256 and the signature to make sure nothing was altered"), null);
 
         var booster = new Grid { Width = 56, Height = 56, HorizontalAlignment = HorizontalAlignment.Center };
-        var dot = new Ellipse
+        _readyDot = new Ellipse
         {
             Opacity = 0.18, RenderTransformOrigin = new Point(0.5, 0.5),
             RenderTransform = new ScaleTransform(0.4, 0.4),
         };
-        _readyDot = dot;
         _readyDot.SetResourceReference(Shapes.Shape.FillProperty, "AccentBrush");
         _readyCheck = new Shapes.Path
         {
