@@ -147,7 +147,7 @@ internal sealed class AskScene : Scene
 
         _cur = new ObPTrack(_aiBtn.X - 50, _aiBtn.Y + 24)
             .K(0.4, _aiBtn.X, _aiBtn.Y, ObEase.Out, 0.1)
-            .K(Gap, _aiBtn.X, _aiBtn.Y, null, 0.1)
+            .K(0.9, _aiBtn.X, _aiBtn.Y, null, 0.1)
             .K(1.6, 470, 312, ObEase.InOut, 0.12);
     }
 
@@ -178,13 +178,13 @@ internal sealed class AskScene : Scene
         _q.Opacity = ObEase.C(q * 1.6);
         _qScale.ScaleX = _qScale.ScaleY = 0.85 + 0.15 * q;
 
-        // 三个小点：按相位差 Gap 错开上下跳。
+        // 三个小点：按相位差 0.9 错开上下跳。
         var wave = ObEase.Seg(t, 1.5, 0.15) * (1 - ObEase.Seg(t, 1.95, 0.1));
         _dots.Opacity = wave;
         _dots.Visibility = t < 2.05 ? Visibility.Visible : Visibility.Collapsed;
         for (int i = 0; i < _dots.Children.Count; i++)
             ((TranslateTransform)_dots.Children[i].RenderTransform).Y
-                = -2.5 * Math.Max(0, Math.Sin(t * 9 - i * Gap));
+                = -2.5 * Math.Max(0, Math.Sin(t * 9 - i * 0.9));
 
         // 逐字
         int n = t < 2 ? 0 : (int)Math.Floor(ObEase.Seg(t, 2, 3) * _tokens.Count);

@@ -73,7 +73,7 @@ internal sealed class OcrScene : Scene
 		var g2 = new LinearGradientBrush { StartPoint = new(0, 0), EndPoint = new(0, 1) };
 		g2.GradientStops.Add(new(ac4.WithAlpha(0), 0));
 		g2.GradientStops.Add(new(ac4.WithAlpha(0.38), 0.85));
-		g2.GradientStops.Add(new(ac4.WithAlpha(Gap), 1));
+		g2.GradientStops.Add(new(ac4.WithAlpha(0.9), 1));
 		g2.Freeze();
 		_beam = new Rectangle { Width = _s.Width, Height = 34, Fill = g2, Opacity = 0 };
 		_beamHost.Children.Add(_beam);
@@ -226,7 +226,7 @@ internal sealed class OcrScene : Scene
 		// bottom, so both ends of the sweep are hidden by the clipping host.
 		Canvas.SetTop(_beam, ObEase.Lerp(-34, _s.Height + 4, beamAt));
 		for (int i = 0; i < _marks.Count; i++)
-			_marks[i].Opacity = Gap * ObEase.Seg(t, 0.95 + i * 0.22, 0.2) * (1 - 0.6 * ObEase.Seg(t, 2.4, 0.5));
+			_marks[i].Opacity = 0.9 * ObEase.Seg(t, 0.95 + i * 0.22, 0.2) * (1 - 0.6 * ObEase.Seg(t, 2.4, 0.5));
 
 		// The opacity is scaled by 1.6 and clamped, so the panel is fully opaque partway through
 		// the spring, while scale and offset keep settling.

@@ -252,18 +252,18 @@ internal sealed class RecordScene : Scene
         }
 
         double fade = ObEase.Out3(ObEase.Seg(t, 5.0, 0.35));
-        double sp = ObEase.Spring(ObEase.Seg(t, Gap, 0.5));
+        double sp = ObEase.Spring(ObEase.Seg(t, 0.9, 0.5));
         var c = new Point((R.X + R.Width / 2), R.Y + R.Height / 2);
         // The region grows out of its centre from 60% to full size as the spring runs.
         double k = 0.6 + 0.4 * sp;                       // 0.6 → 1.0，从中心长出来
         var r = new Rect(c.X - R.Width * k / 2, c.Y - R.Height * k / 2, R.Width * k, R.Height * k);
-        bool inP = t >= Gap;
-        _dim.Set(inP ? r : Rect.Empty, 0.38 * ObEase.Seg(t, Gap, 0.3) * (1 - fade));
+        bool inP = t >= 0.9;
+        _dim.Set(inP ? r : Rect.Empty, 0.38 * ObEase.Seg(t, 0.9, 0.3) * (1 - fade));
         // The dashed frame sits 3 outside the dimmed hole so its stroke does not cover the region.
         var f = r; f.Inflate(3, 3);
         _frame.Width = f.Width; _frame.Height = f.Height;
         Place(_frame, f.X, f.Y);
-        _frame.Opacity = inP ? (0.55 + 0.45 * ObEase.Breathe(t, 1.6)) * ObEase.Seg(t, Gap, 0.2) * (1 - fade) : 0;
+        _frame.Opacity = inP ? (0.55 + 0.45 * ObEase.Breathe(t, 1.6)) * ObEase.Seg(t, 0.9, 0.2) * (1 - fade) : 0;
         _frame.StrokeDashOffset = -t * 9;                 // 蚂蚁线流动
 
         double rs = ObEase.Spring(ObEase.Seg(t, 1.3, 0.45));
