@@ -69,13 +69,13 @@ internal sealed class OcrScene : Scene
 		// 识别光：沿选区自上而下扫过一道强调色渐变
 		_beamHost = new Canvas { Width = _s.Width, Height = _s.Height, ClipToBounds = true };
 		Place(_beamHost, _s.X, _s.Y);
-		var ac4 = Ob.Accent;
-		var g2 = new LinearGradientBrush { StartPoint = new(0, 0), EndPoint = new(0, 1) };
-		g2.GradientStops.Add(new(ac4.WithAlpha(0), 0));
-		g2.GradientStops.Add(new(ac4.WithAlpha(0.38), 0.85));
-		g2.GradientStops.Add(new(ac4.WithAlpha(0.9), 1));
-		g2.Freeze();
-		_beam = new Rectangle { Width = _s.Width, Height = 34, Fill = g2, Opacity = 0 };
+		var ac = Ob.Accent;
+		var g = new LinearGradientBrush { StartPoint = new(0, 0), EndPoint = new(0, 1) };
+		g.GradientStops.Add(new(ac.WithAlpha(0), 0));
+		g.GradientStops.Add(new(ac.WithAlpha(0.38), 0.85));
+		g.GradientStops.Add(new(ac.WithAlpha(0.9), 1));
+		g.Freeze();
+		_beam = new Rectangle { Width = _s.Width, Height = 34, Fill = g, Opacity = 0 };
 		_beamHost.Children.Add(_beam);
 		Fx.Children.Add(_beamHost);
 		Fx.Children.Add(_sel.Root);
