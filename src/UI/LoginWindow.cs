@@ -151,12 +151,12 @@ public sealed class LoginWindow : Window
 
         _error = new TextBlock { Foreground = B("W.Danger"), FontSize = 12.5, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 12, 0, 0), Visibility = Visibility.Collapsed };
 
-        var x = new TextBlock { Foreground = muted, FontSize = 11, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 18, 0, 0), LineHeight = 16 };
-        x.Inlines.Add(T("登录即表示同意 ", "By signing in you agree to the "));
-        x.Inlines.Add(Link(T("服务条款", "Terms"), "https://product.example/terms.html"));
-        x.Inlines.Add(T(" 和 ", " and "));
-        x.Inlines.Add(Link(T("隐私政策", "Privacy Policy"), "https://product.example/privacy.html"));
-        x.Inlines.Add(T("。只有用「看图」时截图才会发给 AI，服务器不保存。",
+        var legal = new TextBlock { Foreground = muted, FontSize = 11, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 18, 0, 0), LineHeight = 16 };
+        legal.Inlines.Add(T("登录即表示同意 ", "By signing in you agree to the "));
+        legal.Inlines.Add(Link(T("服务条款", "Terms"), "https://product.example/terms.html"));
+        legal.Inlines.Add(T(" 和 ", " and "));
+        legal.Inlines.Add(Link(T("隐私政策", "Privacy Policy"), "https://product.example/privacy.html"));
+        legal.Inlines.Add(T("。只有用「看图」时截图才会发给 AI，服务器不保存。",
                 ". Screenshots are only sent to AI when you use See, and the server doesn't keep them."));
 
         // 关闭(右上)
@@ -174,7 +174,7 @@ public sealed class LoginWindow : Window
         stack.Children.Add(_step1);
         stack.Children.Add(_step2);
         stack.Children.Add(_error);
-        stack.Children.Add(x);
+        stack.Children.Add(legal);
 
         var root = new Grid();
         root.Children.Add(stack);
@@ -312,19 +312,18 @@ public sealed class LoginWindow : Window
 
     private void ShowStep(int step)
     {
-        // The panel named from is the one being shown, and to is the one being hidden. Only from
-        // gets the slide-in.
-        var from = step == 1 ? _step1 : _step2;
-        var to = step == 1 ? _step2 : _step1;
-        to.Visibility = Visibility.Collapsed;
-        from.Visibility = Visibility.Visible;
+        // Only the panel being shown gets the slide-in.
+        var shown = step == 1 ? _step1 : _step2;
+        var hidden = step == 1 ? _step2 : _step1;
+        hidden.Visibility = Visibility.Collapsed;
+        shown.Visibility = Visibility.Visible;
         // Going back to step 1 slides in from 16px on the left. Step 2 slides in from 16px on the
         // right.
         var dir = step == 1 ? -1 : 1;
         var ttx = new TranslateTransform(dir * 16, 0);
-        from.RenderTransform = ttx;
-        from.Opacity = 0;
-        Anim.To(from, OpacityProperty, 1, 180);
+        shown.RenderTransform = ttx;
+        shown.Opacity = 0;
+        Anim.To(shown, OpacityProperty, 1, 180);
         Anim.To(ttx, TranslateTransform.XProperty, 0, 280, ease: Anim.Out);
         ShowError(null);
         // Entering step 2 clears any old code, so a stale six-digit value can't trigger
