@@ -32,7 +32,7 @@ public sealed class UpdateWindow : Window
             // download, verify or restart already under way is never repointed at a different
             // version.
             if (forced && !_open._forced) _open.MakeForced(info);
-            else if (_open._info.Version != info.Version && _open._state == S.Available)
+            else if (_open._info.Version != info.Version && _open._state == State.Available)
             {
                 _open._info = info;
                 _open.SetInfo();
@@ -58,7 +58,7 @@ public sealed class UpdateWindow : Window
     // 让更新窗口知道正在退出，允许关掉它。
     public static void PrepareQuit() => _quitting = true;
 
-    private enum S { None, Available, Downloading, Verifying, Ready, Error }
+    private enum State { None, Available, Downloading, Verifying, Ready, Error }
 
     private const int WM_DPICHANGED = 0x02E0;
 
@@ -89,7 +89,7 @@ public sealed class UpdateWindow : Window
     private bool _forced;
     private bool _dragged;
     private bool _closing;
-    private S _state = S.None;
+    private State _state = State.None;
     private UpdateJob? _job;
     private DispatcherTimer? _applyTimer;
 
@@ -271,7 +271,7 @@ public sealed class UpdateWindow : Window
         spinnerHost.Children.Add(sweep);
         _pVerify = Centered(spinnerHost, Lang.T("正在校验安装包", "Verifying the package"), Lang.T("核对 SHA-256 和数字签名，确认文件完整、没被改过", "Checking SHA-256 and the signature to make sure nothing was altered"), null);
 
-        var booster = new Grid { Width = 56, Height = 56, HorizontalAlignment = HorizontalAlignment.Center };
+        var readyHost = new Grid { Width = 56, Height = 56, HorizontalAlignment = HorizontalAlignment.Center };
         _readyDot = new Ellipse
         {
             Opacity = 0.18, RenderTransformOrigin = new Point(0.5, 0.5),
@@ -285,9 +285,9 @@ public sealed class UpdateWindow : Window
             StrokeLineJoin = PenLineJoin.Round, StrokeDashArray = new DoubleCollection { 11, 11 }, StrokeDashOffset = 11,
         };
         _readyCheck.SetResourceReference(Shapes.Shape.StrokeProperty, "W.AccentText");
-        booster.Children.Add(_readyDot);
-        booster.Children.Add(_readyCheck);
-        _pReady = Centered(booster, Lang.T("装好就重启，几秒钟", "Restarting to finish, just a few seconds"), Lang.T("OldSnap 会自己关掉再打开，你什么都不用做", "OldSnap will close and reopen by itself. Nothing for you to do"), null);
+        readyHost.Children.Add(_readyDot);
+        readyHost.Children.Add(_readyCheck);
+        _pReady = Centered(readyHost, Lang.T("装好就重启，几秒钟", "Restarting to finish, just a few seconds"), Lang.T("OldSnap 会自己关掉再打开，你什么都不用做", "OldSnap will close and reopen by itself. Nothing for you to do"), null);
 
         // 出错不能是死胡同
         var errHost = new Grid { Width = 44, Height = 44, HorizontalAlignment = HorizontalAlignment.Center };
@@ -522,7 +522,7 @@ public sealed class UpdateWindow : Window
         SetInfo();
         // The download starts only if none is already showing progress. Otherwise the running job
         // keeps going under the new mandatory chrome.
-        if (_state is S.Available or S.None) Begin();
+        if (_state is State.Available or State.None) Begin();
     }
 
     // ---- Drive ----
@@ -543,7 +543,7 @@ public sealed class UpdateWindow : Window
 
         if (!_forced)
         {
-            Go(S.Available);
+            Go(State.Available);
             return;
         }
 
@@ -586,7 +586,7 @@ public sealed class UpdateWindow : Window
         switch (job.Stage)
         {
             case UpdateJob.Stages.Downloading:
-                Go(S.Downloading);
+                Go(State.Downloading);
                 RenderProgress(job.Progress);
                 break;
 
@@ -594,15 +594,15 @@ public sealed class UpdateWindow : Window
             // value behind the fade.
             case UpdateJob.Stages.Verifying:
                 RenderProgress(job.Progress);
-                Go(S.Verifying);
+                Go(State.Verifying);
                 break;
 
             case UpdateJob.Stages.Ready:
                 // Repeated Changed events while Ready would otherwise restart the 1.5 s timer and
                 // replay the check mark.
-                if (_state != S.Ready)
+                if (_state != State.Ready)
                 {
-                    Go(S.Ready);
+                    Go(State.Ready);
 
                     // 让「就绪」停顿 1.5 秒再装
                     _applyTimer?.Stop();
@@ -628,7 +628,7 @@ public sealed class UpdateWindow : Window
                 // A mandatory update cannot end at a cancel, so it simply downloads again. The
                 // cancel button is hidden in that mode anyway.
                 if (_forced) StartDownload();
-                else Go(S.Available);
+                else Go(State.Available);
                 break;
         }
     }
@@ -688,7 +688,7 @@ public sealed class UpdateWindow : Window
         // An empty detail collapses, so the title stays visually centred.
         _errDetail.Visibility = string.IsNullOrEmpty(_errDetail.Text) ? Visibility.Collapsed : Visibility.Visible;
         _retryBtn.IsEnabled = true;
-        Go(S.Error);
+        Go(State.Error);
     }
 
     private async void Retry()
@@ -742,17 +742,17 @@ public sealed class UpdateWindow : Window
     private static void OpenSite() => Cloud.OpenUrl("https://updates.example/#download");
 
     // ---- Animated swap ----
-    private FrameworkElement? Panel(S s) => s switch
+    private FrameworkElement? Panel(State s) => s switch
     {
-        S.Available => _pAvail,
-        S.Downloading => _pDown,
-        S.Verifying => _pVerify,
-        S.Ready => _pReady,
-        S.Error => _pError,
+        State.Available => _pAvail,
+        State.Downloading => _pDown,
+        State.Verifying => _pVerify,
+        State.Ready => _pReady,
+        State.Error => _pError,
         _ => null,
     };
 
-    private void Go(S s)
+    private void Go(State s)
     {
         // Re-entering the current state does nothing. This keeps repeated progress events from
         // replaying the transition.
@@ -761,7 +761,7 @@ public sealed class UpdateWindow : Window
         var from = Panel(_state);
         var to = Panel(s);
         // The first panel appears instantly, because the card itself is already fading in.
-        var first = _state == S.None;
+        var first = _state == State.None;
         _state = s;
 
         if (to is not null)
@@ -789,7 +789,7 @@ public sealed class UpdateWindow : Window
         }
 
         // The check mark is drawn again on every entry into Ready.
-        if (s == S.Ready) AnimateCheck();
+        if (s == State.Ready) AnimateCheck();
     }
 
     private void AnimateCheck()
