@@ -28,7 +28,7 @@ internal sealed class AskScene : Scene
     private readonly Run _run = new();
     private readonly List<string> _tokens = new();
     private readonly TranslateTransform _panelMove = new();
-    private readonly ScaleTransform _orb = new(), _qScale = new();
+    private readonly ScaleTransform _orbScale = new(), _qScale = new();
     private readonly Ellipse _orbEl;
     private readonly Ripple _rip = new();
     private readonly ObPTrack _cur;
@@ -45,7 +45,7 @@ internal sealed class AskScene : Scene
         _aiBtn = BarPoint(_bar, _m, "I.Spark");
 
         // 浮窗内容
-        _orbEl = new Ellipse { Width = 24, Height = 24, RenderTransformOrigin = new Point(.5, .5), RenderTransform = _orb };
+        _orbEl = new Ellipse { Width = 24, Height = 24, RenderTransformOrigin = new Point(.5, .5), RenderTransform = _orbScale };
         _orbEl.SetResourceReference(Shape.FillProperty, "AccentSoftBrush");
         var sp = Ob.IconFixed("I.Spark", 13, null);
         sp.SetResourceReference(Shape.FillProperty, "AccentBrush");
@@ -170,7 +170,7 @@ internal sealed class AskScene : Scene
 
         // AI 图标呼吸
         bool streaming = t > 1.9 && t < 5.2;
-        _orb.ScaleX = _orb.ScaleY = 1 + (streaming ? 0.16 : 0.08) * Math.Sin(t * (streaming ? 7 : 3));
+        _orbScale.ScaleX = _orbScale.ScaleY = 1 + (streaming ? 0.16 : 0.08) * Math.Sin(t * (streaming ? 7 : 3));
         _orbEl.Opacity = 0.75 + 0.25 * Math.Sin(t * 3);
 
         // 气泡进场
