@@ -6,7 +6,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Interop;
-using System.Windows.Markup;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Shapes;
@@ -15,7 +14,7 @@ using OldSnap.Core;
 
 namespace OldSnap.Capture
 {
-    public partial class OverlayWindow : Window, IComponentConnector
+    public partial class OverlayWindow : Window
     {
         private void Construct()
         {
@@ -23,11 +22,11 @@ namespace OldSnap.Capture
             _color = Math.Max(0, Math.Min(Palette.Length - 1, App.Settings.ColorIndex));
             if (App.Settings.LightToolbar)
             {
-                base.Resources["TbBg"] = new SolidColorBrush(Color.FromArgb(200, 250, 250, 251));
-                base.Resources["TbFg"] = new SolidColorBrush(Color.FromRgb(27, 30, 33));
-                base.Resources["TbMut"] = new SolidColorBrush(Color.FromRgb(106, 113, 119));
-                base.Resources["TbLine"] = new SolidColorBrush(Color.FromArgb(22, 0, 0, 0));
-                base.Resources["TbHover"] = new SolidColorBrush(Color.FromArgb(16, 0, 0, 0));
+                Resources["TbBg"] = new SolidColorBrush(Color.FromArgb(200, 250, 250, 251));
+                Resources["TbFg"] = new SolidColorBrush(Color.FromRgb(27, 30, 33));
+                Resources["TbMut"] = new SolidColorBrush(Color.FromRgb(106, 113, 119));
+                Resources["TbLine"] = new SolidColorBrush(Color.FromArgb(22, 0, 0, 0));
+                Resources["TbHover"] = new SolidColorBrush(Color.FromArgb(16, 0, 0, 0));
             }
             MagGrid.Fill = PixelGridBrush();
             _magSwBrush = new SolidColorBrush(Colors.Black);
@@ -174,7 +173,7 @@ namespace OldSnap.Capture
             // is never marked handled.
             if (msg == 736)
             {
-                base.Dispatcher.BeginInvoke((Action)delegate
+                Dispatcher.BeginInvoke((Action)delegate
                 {
                     if (!_closed)
                     {
@@ -192,8 +191,8 @@ namespace OldSnap.Capture
             // Monitor bounds are physical pixels while WPF sizes are device-independent, so they
             // are divided by the DPI scale; a 2560-pixel-wide monitor at scale 1.25 gives a width
             // of 2048.
-            base.Width = _mon.Bounds.Width / _s;
-            base.Height = _mon.Bounds.Height / _s;
+            Width = _mon.Bounds.Width / _s;
+            Height = _mon.Bounds.Height / _s;
             Screens.Place(this, _mon.Bounds.X, _mon.Bounds.Y, _mon.Bounds.Width, _mon.Bounds.Height, fill: true);
             Layout();
             Rectangle[] dim = new Rectangle[] { DimT, DimB, DimL, DimR };
@@ -289,7 +288,7 @@ namespace OldSnap.Capture
         {
             // A window created without a session never goes live, so it never hooks the frame
             // loop.
-            if (!_live && _session != null && base.IsVisible)
+            if (!_live && _session != null && IsVisible)
             {
                 _live = true;
             }

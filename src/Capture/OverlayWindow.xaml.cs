@@ -66,7 +66,7 @@ public partial class OverlayWindow : Window
         var n = 0;
         var timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(320) };
         // n cycles 0..3, so the text shows from zero to three dots.
-        timer.Tick += (object? a, EventArgs b) =>
+        timer.Tick += (_, _) =>
         {
             n = (n + 1) % 4;
             target.Text = Lang.T("思考中", "Thinking") + new string('·', n);
@@ -80,7 +80,7 @@ public partial class OverlayWindow : Window
         var copy = new Button { Style = (Style)FindResource("ChipButton"), Content = Lang.T("复制", "Copy"),
                                 Margin = new Thickness(0, 0, 0, 4), HorizontalAlignment = HorizontalAlignment.Left,
                                 Padding = new Thickness(9, 3, 9, 3) };
-        copy.Click += (object? a, RoutedEventArgs b) =>
+        copy.Click += (_, _) =>
         {
             if (Output.CopyText(answer.Text))
                 UI.ToastHost.Show(Lang.T("已复制", "Copied"), null, null, null, 0, UI.ToastKind.Auto);
@@ -98,7 +98,7 @@ public partial class OverlayWindow : Window
         if (_qrTimer == null)
         {
             _qrTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(350) };
-            _qrTimer.Tick += (object? a, EventArgs b) => { _qrTimer.Stop(); RunQrDetect(); };
+            _qrTimer.Tick += (_, _) => { _qrTimer.Stop(); RunQrDetect(); };
         }
         // Every reschedule hides the chip and restarts the 350 ms debounce, so detection runs only
         // once the selection has stopped changing, and only in Edit mode.
@@ -239,7 +239,7 @@ public partial class OverlayWindow : Window
         if (_guard == null)
         {
             _guard = new DispatcherTimer(DispatcherPriority.Background) { Interval = TimeSpan.FromMilliseconds(200) };
-            _guard.Tick += (object? a, EventArgs b) => GuardTick();
+            _guard.Tick += (_, _) => GuardTick();
         }
         _guardUpTicks = 0;
         _guard.Stop();
