@@ -133,7 +133,7 @@ internal sealed class ScrollHud
         Typography.SetNumeralAlignment(_height, FontNumeralAlignment.Tabular);
         var sizeRow = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(4, GapDip, 0, 0) };
         sizeRow.Children.Add(_height);
-        sizeRow.Children.Add(new TextBlock { Text = " px", Foreground = mut, FontFamily = mono, FontSize = GapDip, VerticalAlignment = VerticalAlignment.Bottom, Margin = new Thickness(1, 0, 0, 3) });
+        sizeRow.Children.Add(new TextBlock { Text = " px", Foreground = mut, FontFamily = mono, FontSize = 12, VerticalAlignment = VerticalAlignment.Bottom, Margin = new Thickness(1, 0, 0, 3) });
 
         _status = new TextBlock { Foreground = mut, FontSize = 11.5, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(4, 3, 4, 10), MinHeight = 16 };
 
@@ -174,7 +174,7 @@ internal sealed class ScrollHud
         _card = new Border
         {
             Width = CardW, Background = (Brush)res["GlassBg"], BorderBrush = line, BorderThickness = new Thickness(1),
-            CornerRadius = new CornerRadius(Pad), Padding = new Thickness(GapDip), Child = body, Opacity = 0,
+            CornerRadius = new CornerRadius(16), Padding = new Thickness(GapDip), Child = body, Opacity = 0,
             Cursor = Cursors.SizeAll, RenderTransformOrigin = new Point(0.5, 0.5),
         };
         var group = new TransformGroup();
