@@ -36,7 +36,7 @@ public partial class OverlayWindow
     private CancellationTokenSource? _fixCts, _aiCts, _transCts, _qrCts;
     private bool _aiShown, _transShown, _qrShown;
     private Canvas? _transLayer;
-    private List<string>? _transTexts;   // 原文逐行，TSV
+    private List<string>? _transTexts;   // 译文，每块一条；复制时逐行拼起来
     private DispatcherTimer? _qrTimer;
     private string? _qrText;
     private bool _picking;
